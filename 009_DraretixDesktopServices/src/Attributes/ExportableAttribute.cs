@@ -1,0 +1,7 @@
+namespace Draretix.Desktop.Services.Attributes;
+
+[AttributeUsage(AttributeTargets.Class)]
+public class ExportableAttribute : Attribute
+{
+    
+}

@@ -1,0 +1,3 @@
+namespace Draretix.Desktop.Services.Auth.Models;
+
+public record LicenseInfo(string? FamilyName);
