@@ -53,6 +53,21 @@ public static class CompressedCertificateHelper
 
     static MemoryStream InternalDecodeZLib(byte[] compressedCertificate, int uncompressedLength)
     {
-        throw new NotSupportedException("Zlib compression is only supported on .NET 8 and above");
+        using var zlibStream = new ZLibStream(new MemoryStream(compressedCertificate),
+                                          CompressionMode.Decompress);
+
+        var extractedFileMemory = new byte[uncompressedLength];
+
+        int extractedLength = zlibStream.ReadAtLeast(extractedFileMemory, uncompressedLength,
+                                                     throwOnEndOfStream: false);
+
+        if (extractedLength != uncompressedLength || zlibStream.ReadByte() != -1)
+            throw new InvalidDataException("Decompressed certificate length does not match the declared length");
+
+        var extractedFile = new MemoryStream(extractedFileMemory);
+
+        extractedFile.Seek(0, SeekOrigin.Begin);
+
+        return extractedFile;
     }
 }
