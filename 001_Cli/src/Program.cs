@@ -243,11 +243,11 @@ internal static partial class SidecarProgram
 
     private static UnsniffedPolicy ResolveUnsniffedPolicy(TunnelConfig config)
     {
-        // Matching ignores case. Null or unknown names fall back to Tcp. A numeric string parses
+        // Matching ignores case. Null or unknown names fall back to TunnelByIp. A numeric string parses
         // even when no member has that value.
         return Enum.TryParse<UnsniffedPolicy>(config.UnsniffedPolicy, ignoreCase: true, out var parsed)
             ? parsed
-            : UnsniffedPolicy.Tcp;
+            : UnsniffedPolicy.TunnelByIp;
     }
 
     private static IReadOnlySet<int> ResolveBlockedUdpPorts(TunnelConfig config)

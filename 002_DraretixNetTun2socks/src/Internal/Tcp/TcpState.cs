@@ -3,7 +3,7 @@
  */
 namespace Draretix.Net.Tun2socks.Internal.Tcp;
 
-internal enum TcpState : byte
+internal enum TcpFlowState : byte
 {
     Closed,
     Listen,

@@ -21,6 +21,9 @@ internal static partial class LinuxNative
     private const int PR_CAP_AMBIENT = 47;
     private const int PR_CAP_AMBIENT_RAISE = 2;
 
+    [LibraryImport("libc", EntryPoint = "open", SetLastError = true, StringMarshalling = StringMarshalling.Utf8)]
+    public static partial int Open(string path, int flags);
+
     [LibraryImport("libc", EntryPoint = "close", SetLastError = true)]
     public static partial int Close(int fd);
 

@@ -13,11 +13,11 @@ internal sealed record LinuxNetworkPlan
     public required IPAddress TunAddressV4 { get; init; }
     public required byte TunPrefixV4 { get; init; }
 
-    public required IPAddress TunAddressV6 { get; init; }
+    public required IPAddress? TunAddressV6 { get; init; }
     public required byte TunPrefixV6 { get; init; }
 
     public required IPAddress DnsListenV4 { get; init; }
-    public required IPAddress DnsListenV6 { get; init; }
+    public required IPAddress? DnsListenV6 { get; init; }
 
     public required uint Mtu { get; init; }
 
@@ -30,7 +30,7 @@ internal sealed record LinuxNetworkPlan
     public required IReadOnlyList<IPNetwork> BypassV4 { get; init; }
     public required IReadOnlyList<IPNetwork> BypassV6 { get; init; }
 
-    public required string LoopbreakCgroup { get; init; }
+    public required string? LoopbreakCgroup { get; init; }
     /// <summary>
     /// Null means no user ID is used for loop avoidance.
     /// </summary>

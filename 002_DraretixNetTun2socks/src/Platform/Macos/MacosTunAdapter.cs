@@ -28,6 +28,48 @@ internal sealed class MacosTunAdapter : IDisposable
         Channel = new MacosTunIpPacketChannel(fd, mtu);
     }
 
+    /// <summary>
+    /// Opens a utun through the kernel control socket. <paramref name="name"/> "utunN" asks for that
+    /// unit; anything else (e.g. "utun") lets the kernel pick the next free one.
+    /// </summary>
+    public static unsafe MacosTunAdapter Create(string name, int mtu)
+    {
+        var fd = MacosNative.Socket(MacosNative.PF_SYSTEM, MacosNative.SOCK_DGRAM, MacosNative.SYSPROTO_CONTROL);
+        if (fd < 0)
+            throw new System.IO.IOException($"socket(PF_SYSTEM) failed (errno={Marshal.GetLastPInvokeError()}).");
+
+        try
+        {
+            var info = new MacosNative.CtlInfo();
+            System.Text.Encoding.ASCII.GetBytes(MacosNative.UtunControlName).CopyTo(new Span<byte>(info.CtlName, 96));
+            if (MacosNative.Ioctl(fd, MacosNative.CTLIOCGINFO, ref info) < 0)
+                throw new System.IO.IOException($"ioctl(CTLIOCGINFO) failed (errno={Marshal.GetLastPInvokeError()}).");
+
+            // sc_unit is the utun number plus one; 0 lets the kernel choose.
+            uint unit = 0;
+            if (name.StartsWith("utun", StringComparison.Ordinal) && uint.TryParse(name.AsSpan(4), out var n))
+                unit = n + 1;
+
+            var address = new MacosNative.SockaddrCtl
+            {
+                Len = (byte)sizeof(MacosNative.SockaddrCtl),
+                Family = MacosNative.AF_SYSTEM,
+                SysAddr = MacosNative.AF_SYS_CONTROL,
+                Id = info.CtlId,
+                Unit = unit,
+            };
+            if (MacosNative.Connect(fd, address, (uint)sizeof(MacosNative.SockaddrCtl)) < 0)
+                throw new System.IO.IOException($"connect(utun) failed (errno={Marshal.GetLastPInvokeError()}).");
+
+            return new MacosTunAdapter(fd, ReadInterfaceName(fd), mtu);
+        }
+        catch
+        {
+            MacosNative.Close(fd);
+            throw;
+        }
+    }
+
     private static unsafe string ReadInterfaceName(int fd)
     {
         // This is a 64-byte buffer, comfortably larger than an interface name such as "utun3" plus

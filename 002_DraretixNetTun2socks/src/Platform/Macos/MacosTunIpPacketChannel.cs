@@ -13,7 +13,7 @@ namespace Draretix.Net.Tun2socks.Platform.Macos;
 internal sealed class MacosTunIpPacketChannel : IIpPacketChannel, IDisposable
 {
     /// <summary>
-    /// Not referenced in this file; the receive buffer is sized from the MTU instead.
+    /// Largest packet <see cref="WritePacketAsync"/> sends; the receive buffer is sized from the MTU instead.
     /// </summary>
     private const int MaxIpPacketSize = 65535;
     private const int HeaderSize = 4;
@@ -58,6 +58,46 @@ internal sealed class MacosTunIpPacketChannel : IIpPacketChannel, IDisposable
             // that packet is lost.
             ArrayPool<byte>.Shared.Return(frame.Buffer);
         }
+    }
+
+    /// <summary>
+    /// Writes one IP packet behind its 4-byte address-family header (big-endian AF_INET/AF_INET6, from the
+    /// version nibble). Empty packets, packets over 65535 bytes and packets of another version are dropped.
+    /// </summary>
+    public ValueTask WritePacketAsync(ReadOnlyMemory<byte> packet, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        if (packet.IsEmpty || packet.Length > MaxIpPacketSize)
+            return ValueTask.CompletedTask;
+
+        var family = (packet.Span[0] >> 4) switch
+        {
+            4 => MacosNative.AF_INET,
+            6 => MacosNative.AF_INET6,
+            _ => 0,
+        };
+        if (family == 0)
+            return ValueTask.CompletedTask;
+
+        var length = HeaderSize + packet.Length;
+        var frame = ArrayPool<byte>.Shared.Rent(length);
+        try
+        {
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(frame, family);
+            packet.Span.CopyTo(frame.AsSpan(HeaderSize));
+            // As on Linux, the write result is not checked: a lost packet is left to the transport.
+            unsafe
+            {
+                fixed (byte* p = frame)
+                    MacosNative.Write(_fd, p, (nuint)length);
+            }
+        }
+        finally
+        {
+            ArrayPool<byte>.Shared.Return(frame);
+        }
+
+        return ValueTask.CompletedTask;
     }
 
     private void ReadLoop()

@@ -302,27 +302,3 @@ public sealed class TunnelHost : IAsyncDisposable
         }
     }
 }
-
-internal static class TunnelHostHelper
-{
-    // The assembly location points at the .dll; strip that suffix to get the launchable executable,
-    // adding the .exe extension on Windows.
-    public static string GetExecutableCommandName()
-    {
-        var executableLocation = new FileInfo(typeof(TunnelHost).Assembly.Location).FullName;
-
-        if (executableLocation.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
-        {
-            // For example, "tool.dll" becomes "tool", or "tool.exe" on Windows. Paths that don't
-            // end in ".dll" are returned unchanged.
-            executableLocation = executableLocation[..^4];
-
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-            {
-                executableLocation += ".exe";
-            }
-        }
-
-        return executableLocation;
-    }
-}
