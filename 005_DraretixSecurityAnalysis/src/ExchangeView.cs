@@ -435,12 +435,12 @@ public sealed class FindingSink
 
         var intrinsicSeverity = severity ?? descriptor.DefaultSeverity;
         // Out-of-scope findings keep their intrinsic severity, but their reported severity drops
-        // to None.
-        var reportedSeverity = inScope ? intrinsicSeverity : SecuritySeverity.None;
+        // to Info.
+        var reportedSeverity = inScope ? intrinsicSeverity : SecuritySeverity.Info;
         var muteLevel = _policy.MuteLevelOf(host, descriptor.Id, key.Span);
 
         _findings.Add(new SecurityFinding(descriptor, _exchange.Exchange.Id, host, reportedSeverity,
-            intrinsicSeverity, key, evidence, outOfScope: !inScope, muteLevel));
+            intrinsicSeverity, key, evidence, thirdParty: !inScope, muteLevel));
     }
 
     internal void Begin(ExchangeView exchange, FindingPolicy policy)

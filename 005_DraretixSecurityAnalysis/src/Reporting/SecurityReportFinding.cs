@@ -29,7 +29,7 @@ public sealed class SecurityReportFinding
     /// </summary>
     public string? Key { get; set; }
 
-    public string Scope { get; set; } = nameof(SecurityCheckScope.Exchange);
+    public string Scope { get; set; } = nameof(SecurityFindingScope.Exchange);
 
     public bool ThirdParty { get; set; }
 

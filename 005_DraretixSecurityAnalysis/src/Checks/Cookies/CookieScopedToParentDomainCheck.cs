@@ -15,11 +15,11 @@ namespace Draretix.SecurityAnalysis.Checks.Cookies;
 public sealed class CookieScopedToParentDomainCheck : ISecurityCheck
 {
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-COOKIE-005",
-        Name: "Cookie scoped to a parent domain",
-        Category: SecurityCheckCategory.Cookie,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-COOKIE-005",
+        "Cookie scoped to a parent domain",
+        SecurityCheckCategory.Cookie,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "The Domain attribute makes the browser send this cookie to the parent domain and all of its "
                       + "subdomains, so any other site hosted there receives it and can overwrite it.",

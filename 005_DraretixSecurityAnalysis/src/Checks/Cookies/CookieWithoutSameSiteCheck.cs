@@ -14,11 +14,11 @@ namespace Draretix.SecurityAnalysis.Checks.Cookies;
 public sealed class CookieWithoutSameSiteCheck : ISecurityCheck
 {
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-COOKIE-003",
-        Name: "Cookie without the SameSite attribute",
-        Category: SecurityCheckCategory.Cookie,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-COOKIE-003",
+        "Cookie without the SameSite attribute",
+        SecurityCheckCategory.Cookie,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "Without SameSite, what happens on cross-site requests depends on the browser: some default to Lax, "
                       + "others still send the cookie, which leaves room for cross-site request forgery.",
@@ -33,7 +33,7 @@ public sealed class CookieWithoutSameSiteCheck : ISecurityCheck
         for (var i = 0; i < cookies.Length; i++)
         {
             var cookie = cookies[i];
-            if (cookie.SameSite != SameSiteMode.Unspecified || cookie.IsDeletion)
+            if (cookie.SameSite != CookieSameSite.Unspecified || cookie.IsDeletion)
                 continue;
 
             // Because the key is the cookie name, two such cookies set in one response give two

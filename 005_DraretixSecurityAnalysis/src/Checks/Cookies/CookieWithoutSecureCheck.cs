@@ -13,11 +13,11 @@ namespace Draretix.SecurityAnalysis.Checks.Cookies;
 public sealed class CookieWithoutSecureCheck : ISecurityCheck
 {
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-COOKIE-001",
-        Name: "Cookie set over HTTPS without the Secure attribute",
-        Category: SecurityCheckCategory.Cookie,
-        Severity: SecuritySeverity.Medium,
-        Needs: SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-COOKIE-001",
+        "Cookie set over HTTPS without the Secure attribute",
+        SecurityCheckCategory.Cookie,
+        SecuritySeverity.Medium,
+        SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "Without Secure, the browser also sends this cookie over plain HTTP, where anyone on the network path can read it.",
         Remediation = "Add the Secure attribute to the Set-Cookie header.",

@@ -22,11 +22,11 @@ namespace Draretix.SecurityAnalysis.Checks.Cors;
 public sealed class ReflectedOriginWithCredentialsCheck : ISecurityCheck
 {
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-CORS-002",
-        Name: "CORS allows another origin to call with credentials",
-        Category: SecurityCheckCategory.Cors,
-        Severity: SecuritySeverity.Medium,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-CORS-002",
+        "CORS allows another origin to call with credentials",
+        SecurityCheckCategory.Cors,
+        SecuritySeverity.Medium,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "The response repeats the Origin of the request, which belongs to another host, and allows credentials: "
                       + "scripts on that origin can call this endpoint as the signed-in user and read the answer. That is "

@@ -21,11 +21,11 @@ namespace Draretix.SecurityAnalysis.Checks.Cors;
 public sealed class WildcardOriginWithCredentialsCheck : ISecurityCheck
 {
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-CORS-001",
-        Name: "CORS allows any origin together with credentials",
-        Category: SecurityCheckCategory.Cors,
-        Severity: SecuritySeverity.Medium,
-        Needs: SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-CORS-001",
+        "CORS allows any origin together with credentials",
+        SecurityCheckCategory.Cors,
+        SecuritySeverity.Medium,
+        SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "The response sends Access-Control-Allow-Origin: * with Access-Control-Allow-Credentials: true. "
                       + "Browsers refuse this pair, so credentialed cross-origin calls fail. It usually means the server is "

@@ -16,17 +16,17 @@ public sealed class MissingContentSecurityPolicyCheck : IFixProposer, ISecurityC
     /// The key is ignored, so every call returns the same single rule for the host and never null.
     /// </summary>
     public SecurityFixProposal? ProposeFix(string host, string? key) => new(
-        Summary: $"Adds Content-Security-Policy: default-src 'self' to the pages of {host}. This is the strictest "
+        $"Adds Content-Security-Policy: default-src 'self' to the pages of {host}. This is the strictest "
                  + "starting point: what the page loads from elsewhere and its inline scripts stop working, and the "
                  + "browser console lists each of them.",
-        Rules: [SecurityFixRules.AddResponseHeader(this, host, "Content-Security-Policy", "default-src 'self'", replace: true)]);
+        [SecurityFixRules.AddResponseHeader(this, host, "Content-Security-Policy", "default-src 'self'", pagesOnly: true)]);
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-HEADER-001",
-        Name: "Page without a Content-Security-Policy",
-        Category: SecurityCheckCategory.Header,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-HEADER-001",
+        "Page without a Content-Security-Policy",
+        SecurityCheckCategory.Header,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "A content security policy tells the browser which scripts and resources the page may load, which "
                       + "limits the damage of a cross-site scripting flaw. This page sends none in its headers (a report-only "

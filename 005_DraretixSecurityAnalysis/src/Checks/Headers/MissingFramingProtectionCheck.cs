@@ -14,15 +14,15 @@ namespace Draretix.SecurityAnalysis.Checks.Headers;
 public sealed class MissingFramingProtectionCheck : IFixProposer, ISecurityCheck
 {
     public SecurityFixProposal? ProposeFix(string host, string? key) => new(
-        Summary: $"Adds X-Frame-Options: SAMEORIGIN to the pages of {host}. Other sites can no longer show them in a frame.",
-        Rules: [SecurityFixRules.AddResponseHeader(this, host, "X-Frame-Options", "SAMEORIGIN", replace: true)]);
+        $"Adds X-Frame-Options: SAMEORIGIN to the pages of {host}. Other sites can no longer show them in a frame.",
+        [SecurityFixRules.AddResponseHeader(this, host, "X-Frame-Options", "SAMEORIGIN", pagesOnly: true)]);
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-HEADER-004",
-        Name: "Page can be framed by any site",
-        Category: SecurityCheckCategory.Header,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-HEADER-004",
+        "Page can be framed by any site",
+        SecurityCheckCategory.Header,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "Nothing stops another site from showing this page inside an invisible frame and tricking the user "
                       + "into clicking on it (clickjacking). The page sends neither a frame-ancestors policy nor "

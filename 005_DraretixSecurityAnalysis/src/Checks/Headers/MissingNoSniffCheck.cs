@@ -20,16 +20,16 @@ public sealed class MissingNoSniffCheck : IFixProposer, ISecurityCheck
     private const string HeaderName = "x-content-type-options";
 
     public SecurityFixProposal? ProposeFix(string host, string? key) => new(
-        Summary: $"Sets X-Content-Type-Options: nosniff on the responses of {host}. A script or style sheet served with "
+        $"Sets X-Content-Type-Options: nosniff on the responses of {host}. A script or style sheet served with "
                  + "the wrong Content-Type stops loading: that is the point of the header.",
-        Rules: [SecurityFixRules.SetResponseHeader(this, host, "X-Content-Type-Options", "nosniff")]);
+        [SecurityFixRules.SetResponseHeader(this, host, "X-Content-Type-Options", "nosniff")]);
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-HEADER-003",
-        Name: "Missing X-Content-Type-Options: nosniff",
-        Category: SecurityCheckCategory.Header,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-HEADER-003",
+        "Missing X-Content-Type-Options: nosniff",
+        SecurityCheckCategory.Header,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "Without nosniff, a browser may guess the type of a response from its content and run as a script or "
                       + "a style sheet something the server declared as another type, such as an uploaded file. Reported on "

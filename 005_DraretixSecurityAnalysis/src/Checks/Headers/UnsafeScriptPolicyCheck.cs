@@ -20,11 +20,11 @@ public sealed class UnsafeScriptPolicyCheck : ISecurityCheck
     private static readonly ReadOnlyMemory<char> UnsafeEvalKey = "unsafe-eval".AsMemory();
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-HEADER-002",
-        Name: "Content-Security-Policy allows unsafe scripts",
-        Category: SecurityCheckCategory.Header,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-HEADER-002",
+        "Content-Security-Policy allows unsafe scripts",
+        SecurityCheckCategory.Header,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "The policy lets inline scripts run ('unsafe-inline') or lets strings be evaluated as code "
                       + "('unsafe-eval'). Both are what an injected script needs, so the policy no longer protects "

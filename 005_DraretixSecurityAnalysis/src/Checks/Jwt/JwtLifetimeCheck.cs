@@ -21,11 +21,11 @@ public sealed class JwtLifetimeCheck : ISecurityCheck
     private const long MaxLifetimeSeconds = 24 * 60 * 60;
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-JWT-002",
-        Name: "JWT that never expires or lives longer than 24 hours",
-        Category: SecurityCheckCategory.Jwt,
-        Severity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-JWT-002",
+        "JWT that never expires or lives longer than 24 hours",
+        SecurityCheckCategory.Jwt,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "A signed token stays valid until it expires, even after the user signs out, and it cannot be "
                       + "withdrawn without extra infrastructure. The longer it lives, the longer a stolen copy works. The "

@@ -14,11 +14,11 @@ namespace Draretix.SecurityAnalysis.Checks.Jwt;
 public sealed class JwtWithoutSignatureCheck : ISecurityCheck
 {
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-JWT-001",
-        Name: "JWT with alg: none",
-        Category: SecurityCheckCategory.Jwt,
-        Severity: SecuritySeverity.High,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-JWT-001",
+        "JWT with alg: none",
+        SecurityCheckCategory.Jwt,
+        SecuritySeverity.High,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "The token declares no signature algorithm, so nothing proves who issued it: anyone can write their "
                       + "own claims. If the server accepts it, any user can become any other user.",

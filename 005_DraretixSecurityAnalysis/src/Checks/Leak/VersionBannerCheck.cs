@@ -30,16 +30,16 @@ public sealed class VersionBannerCheck : IFixProposer, ISecurityCheck
             return null;
 
         return new SecurityFixProposal(
-            Summary: $"Removes {string.Join(", ", names)} from the responses of {host}.",
-            Rules: names.Select(n => SecurityFixRules.RemoveResponseHeader(this, host, n)).ToArray());
+            $"Removes {string.Join(", ", names)} from the responses of {host}.",
+            names.Select(n => SecurityFixRules.RemoveResponseHeader(this, host, n)).ToArray());
     }
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-LEAK-001",
-        Name: "Response discloses a software version",
-        Category: SecurityCheckCategory.Leak,
-        Severity: SecuritySeverity.Info,
-        Needs: SecurityCheckNeeds.ResponseHeaders)
+        "FXZ-LEAK-001",
+        "Response discloses a software version",
+        SecurityCheckCategory.Leak,
+        SecuritySeverity.Info,
+        SecurityCheckNeeds.ResponseHeaders)
     {
         Description = "A header names the exact version of the server or framework. It does not make the server vulnerable, "
                       + "but it tells an attacker which known flaws to try first.",

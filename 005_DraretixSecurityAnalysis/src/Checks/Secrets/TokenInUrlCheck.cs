@@ -19,11 +19,11 @@ public sealed class TokenInUrlCheck : ISecurityCheck
     private const int MinimumValueLength = 8;
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-SECRET-001",
-        Name: "Token or API key in the URL",
-        Category: SecurityCheckCategory.Secret,
-        Severity: SecuritySeverity.High,
-        Needs: SecurityCheckNeeds.RequestHeaders)
+        "FXZ-SECRET-001",
+        "Token or API key in the URL",
+        SecurityCheckCategory.Secret,
+        SecuritySeverity.High,
+        SecurityCheckNeeds.RequestHeaders)
     {
         Description = "URLs are written to server and proxy logs, kept in browser history and passed to other sites in the "
                       + "Referer header, so a credential placed there leaks far beyond the request.",

@@ -39,11 +39,11 @@ public sealed class SecretLeakedThroughRefererCheck : SessionSecurityCheck<Secre
     }
 
     public override SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-LEAK-002",
-        Title: "Credential sent to another site in the Referer",
-        Category: SecurityCheckCategory.Leak,
-        DefaultSeverity: SecuritySeverity.High,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.Session)
+        "FXZ-LEAK-002",
+        "Credential sent to another site in the Referer",
+        SecurityCheckCategory.Leak,
+        SecuritySeverity.High,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.Session)
     {
         Description =
             "A page whose URL holds a token or a session identifier loaded something from another site, " +
@@ -111,7 +111,7 @@ public sealed class SecretLeakedThroughRefererCheck : SessionSecurityCheck<Secre
             sink.Report(this, FindingEvidence
                     .RequestHeader("referer", parameter.Value, EvidenceRedaction.Secret)
                     .WithNote($"parameter '{parameter.Name}' of a page of {sentTo}, {why}"),
-                parameter.Name, site: sentTo);
+                parameter.Name, responsibleHost: sentTo);
         }
     }
 

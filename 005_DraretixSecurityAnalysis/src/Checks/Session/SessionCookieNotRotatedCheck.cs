@@ -41,11 +41,11 @@ public sealed class SessionCookieNotRotatedCheck : SessionSecurityCheck<SessionC
         int    ReportedOnExchangeId = 0);
 
     public override SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-COOKIE-006",
-        Title: "Session cookie not renewed at sign-in",
-        Category: SecurityCheckCategory.Cookie,
-        DefaultSeverity: SecuritySeverity.Low,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders | SecurityCheckNeeds.Session)
+        "FXZ-COOKIE-006",
+        "Session cookie not renewed at sign-in",
+        SecurityCheckCategory.Cookie,
+        SecuritySeverity.Low,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.ResponseHeaders | SecurityCheckNeeds.Session)
     {
         Description =
             "The session cookie had the same value before and after what looks like a sign-in. If the " +

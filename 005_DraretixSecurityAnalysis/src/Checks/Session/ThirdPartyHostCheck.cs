@@ -26,11 +26,11 @@ public sealed class ThirdPartyHostCheck : SessionSecurityCheck<ThirdPartyHostChe
     }
 
     public override SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-THIRDPARTY-001",
-        Title: "Third-party host contacted",
-        Category: SecurityCheckCategory.ThirdParty,
-        DefaultSeverity: SecuritySeverity.Info,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.Session)
+        "FXZ-THIRDPARTY-001",
+        "Third-party host contacted",
+        SecurityCheckCategory.ThirdParty,
+        SecuritySeverity.Info,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.Session)
     {
         Description =
             "A page of one site made the browser call a host of another site. Each such host sees the " +

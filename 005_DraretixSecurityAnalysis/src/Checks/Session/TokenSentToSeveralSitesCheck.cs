@@ -26,11 +26,11 @@ public sealed class TokenSentToSeveralSitesCheck : SessionSecurityCheck<TokenSen
     }
 
     public override SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-SECRET-003",
-        Title: "Same credential sent to several sites",
-        Category: SecurityCheckCategory.Secret,
-        DefaultSeverity: SecuritySeverity.High,
-        Needs: SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.Session)
+        "FXZ-SECRET-003",
+        "Same credential sent to several sites",
+        SecurityCheckCategory.Secret,
+        SecuritySeverity.High,
+        SecurityCheckNeeds.RequestHeaders | SecurityCheckNeeds.Session)
     {
         Description =
             "The Authorization header carried the same token or password to a second site. Whoever runs " +

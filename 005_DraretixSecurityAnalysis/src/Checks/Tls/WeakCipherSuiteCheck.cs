@@ -22,11 +22,11 @@ public sealed class WeakCipherSuiteCheck : ISecurityCheck
     private static readonly ConcurrentDictionary<TlsCipherSuite, Verdict> Verdicts = new();
 
     public SecurityCheckDescriptor Descriptor { get; } = new(
-        Id: "FXZ-TLS-002",
-        Title: "Weak cipher suite negotiated",
-        Category: SecurityCheckCategory.Tls,
-        DefaultSeverity: SecuritySeverity.Medium,
-        Needs: SecurityCheckNeeds.Connection)
+        "FXZ-TLS-002",
+        "Weak cipher suite negotiated",
+        SecurityCheckCategory.Tls,
+        SecuritySeverity.Medium,
+        SecurityCheckNeeds.Connection)
     {
         Scope = SecurityFindingScope.Connection,
         Description = "The server chose a cipher suite with a known weakness (RC4, 3DES, DES, export or null " +

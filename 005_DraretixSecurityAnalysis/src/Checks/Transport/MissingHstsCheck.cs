@@ -22,7 +22,7 @@ public sealed class MissingHstsCheck : IFixProposer, ISecurityCheck
         return new(
             "Adds Strict-Transport-Security: max-age=31536000 to the responses of " + host + ". " +
             "The browser remembers it for a year, also after the rule is removed.",
-            new[] { SecurityFixRules.AddResponseHeader(this, host, "Strict-Transport-Security", "max-age=31536000", overwrite: false) });
+            new[] { SecurityFixRules.AddResponseHeader(this, host, "Strict-Transport-Security", "max-age=31536000") });
     }
 
     public void Inspect(ExchangeView exchange, FindingSink sink)
