@@ -11,7 +11,7 @@ namespace Draretix.Desktop.Launcher.Providers
         /// </summary>
         private static readonly string BashRcContent =
             @"
-export FLUXZYSHELL=1
+export DRARETIXSHELL=1
 alias curl='curl --ssl-no-revoke'
 clear
 ".Replace("\r", "");
@@ -69,8 +69,8 @@ $SHELL --noprofile --rcfile ""{0}""
             var bashRcFile = new FileInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                                             ".draretix", "global", ".bashrc"));
 
-            // Both files sit in the .draretix/global folder under local app data; the write needs
-            // that folder to exist already.
+            // Both files sit in the .draretix/global folder under local app data.
+            bashRcFile.Directory!.Create();
             await File.WriteAllTextAsync(bashRcFile.FullName, BashRcContent);
 
             await File.WriteAllTextAsync(

@@ -37,7 +37,7 @@ public sealed class ExchangeView
     private bool? _isLoopbackHost;
     private DateTime? _referenceTimeUtc;
 
-    public ExchangeView(ExchangeInfo exchange, ConnectionInfo connection, SecurityAnalysisOptions options)
+    public ExchangeView(ExchangeInfo exchange, ConnectionInfo? connection, SecurityAnalysisOptions options)
     {
         Exchange = exchange;
         Connection = connection;
@@ -50,7 +50,7 @@ public sealed class ExchangeView
 
     public ExchangeInfo Exchange { get; }
 
-    public ConnectionInfo Connection { get; }
+    public ConnectionInfo? Connection { get; }
 
     public SecurityAnalysisOptions Options { get; }
 

@@ -5,5 +5,5 @@ namespace Draretix.SecurityAnalysis;
 
 public interface IFixProposer : ISecurityCheck
 {
-    SecurityFixProposal? ProposeFix(string host, string key);
+    SecurityFixProposal? ProposeFix(string host, string? key);
 }

@@ -59,7 +59,7 @@ public sealed class SecurityAnalyzer
     public IReadOnlyList<ISecurityCheck> ActiveChecks { get; }
 
     /// <summary>Whole capture in one pass : offline replay and fully buffered exchanges.</summary>
-    public void Analyze(ExchangeInfo exchange, ConnectionInfo connection, FindingSink sink,
+    public void Analyze(ExchangeInfo exchange, ConnectionInfo? connection, FindingSink sink,
         SecuritySession? session = null, ExchangeBodies? bodies = null)
     {
         // The view carries exchange, connection, options and policy to every check; Session and
@@ -95,7 +95,7 @@ public sealed class SecurityAnalyzer
     /// The bodies of the exchange are available : run only the checks needing them, so the checks that already
     /// ran do not report the same findings twice.
     /// </summary>
-    public void AnalyzeBodies(ExchangeInfo exchange, ConnectionInfo connection, FindingSink sink, ExchangeBodies bodies)
+    public void AnalyzeBodies(ExchangeInfo exchange, ConnectionInfo? connection, FindingSink sink, ExchangeBodies bodies)
     {
         // Returns before Begin, so when no body check is active the sink sees no Begin or End at
         // all.
@@ -122,7 +122,7 @@ public sealed class SecurityAnalyzer
     }
 
     /// <summary>Convenience for callers and tests that only want the findings of one exchange.</summary>
-    public IReadOnlyList<SecurityFinding> Analyze(ExchangeInfo exchange, ConnectionInfo connection, ExchangeBodies? bodies = null)
+    public IReadOnlyList<SecurityFinding> Analyze(ExchangeInfo exchange, ConnectionInfo? connection, ExchangeBodies? bodies = null)
     {
         // A fresh sink and no session: only eager checks and, when bodies are passed, body checks
         // produce findings.

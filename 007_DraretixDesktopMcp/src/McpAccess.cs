@@ -80,6 +80,6 @@ public class McpAccess
 
     public static string ControlDeniedMessage(string toolName)
         => $"Tool '{toolName}' modifies the Draretix session and needs the control tier. Ask the user " +
-           "to enable 'Allow control tools' in Draretix Desktop > Settings > MCP (or start fluxzyd with " +
+           "to enable 'Allow control tools' in Draretix Desktop > Settings > MCP (or start Draretix.Desktop.Ui with " +
            "DRARETIX_MCP_CONTROL=1).";
 }

@@ -3,11 +3,12 @@ namespace Draretix.Desktop.Services;
 public static class PathConfig
 {
     /// <summary>
-    /// The fallback holds an unexpanded %appdata% token, so callers must expand it before use.
+    /// DRARETIX_DESKTOP_DATA may hold environment variables, so callers must expand it before use.
+    /// The fallback is the user's application data folder (%appdata% on Windows).
     /// </summary>
     public static string RootDirectory { get; } =
         Environment.GetEnvironmentVariable("DRARETIX_DESKTOP_DATA")
-        ?? "%appdata%/Draretix Desktop/.config";
+        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Draretix Desktop/.config");
 
     static PathConfig()
     {

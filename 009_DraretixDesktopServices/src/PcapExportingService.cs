@@ -29,7 +29,7 @@ public class PcapExportingService
 
         switch (request.Policy)
         {
-            case PcapExportPolicy.Host:
+            case PcapExportPolicy.All:
                 var hostWorkingDirectory = fileState.WorkingDirectory;
 
                 using (var outputFileHost = File.Create(request.FileName))

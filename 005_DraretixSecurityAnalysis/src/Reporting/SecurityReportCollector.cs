@@ -52,7 +52,7 @@ public sealed class SecurityReportCollector
 
     public IReadOnlyList<SecurityCheckFailure> Failures => _failures;
 
-    public void Add(ExchangeInfo exchange, ConnectionInfo connection, ExchangeBodies? bodies = null)
+    public void Add(ExchangeInfo exchange, ConnectionInfo? connection, ExchangeBodies? bodies = null)
     {
         _exchangeCount++;
         // The sink is reused; clearing it first stops the previous exchange's findings and

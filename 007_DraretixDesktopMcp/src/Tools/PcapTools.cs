@@ -108,7 +108,7 @@ public sealed class PcapTools
         var events = flow.Events.Take(Math.Clamp(max_events, 1, 400)).Select(e => new
         {
             kind = e.Kind,
-            direction = e.Direction == FlowDirection.ClientToServer ? "out" : "in",
+            direction = e.Direction == FlowDirection.Outbound ? "out" : "in",
             atMs = Math.Round(e.AtMs, 3),
             frame = e.FrameNumber,
             detail = e.Detail

@@ -59,8 +59,8 @@ public sealed class SessionTools
             CaptureOn          = systemProxyState.On,
             SslDecryption      = proxyState.RunSettings?.SslConfig switch
             {
-                SslConfig.Off     => "off",
-                SslConfig.OS      => "on (OS TLS stack)",
+                SslConfig.NoSsl   => "off",
+                SslConfig.OsDefault => "on (OS TLS stack)",
                 SslConfig.BouncyCastle => "on (BouncyCastle, key logging capable)",
                 _ => null
             },

@@ -17,7 +17,11 @@ public class HttpHelper
     /// </summary>
     public readonly  HttpClient          Client = new (new HttpClientHandler { UseProxy = false });
 
-    
+    /// <summary>
+    /// The account service's base URL, ending with '/': DRARETIX_ACCOUNT_URL when set, read once
+    /// per instance.
+    /// </summary>
+    private readonly string _baseUrl = Environment.GetEnvironmentVariable("DRARETIX_ACCOUNT_URL") ?? "https://account-service.example/";
 
     public HttpHelper(DesktopTokenStorage desktopTokenStorage)
     {
@@ -33,7 +37,7 @@ public class HttpHelper
             return default;
 
         try {
-            var requestMessage = new HttpRequestMessage(HttpMethod.Get, "https://account-service.example/" + path);
+            var requestMessage = new HttpRequestMessage(HttpMethod.Get, _baseUrl + path);
 
             requestMessage.Headers.Add("DRARETIX-DESKTOP-AUTH-KEY", token);
 
@@ -61,7 +65,7 @@ public class HttpHelper
             return default;
 
         try {
-            var requestMessage = new HttpRequestMessage(HttpMethod.Post, "https://account-service.example/" + path);
+            var requestMessage = new HttpRequestMessage(HttpMethod.Post, _baseUrl + path);
 
             if (withToken)
                 requestMessage.Headers.Add("DRARETIX-DESKTOP-AUTH-KEY", token);

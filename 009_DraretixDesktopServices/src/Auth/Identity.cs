@@ -27,6 +27,10 @@ namespace Draretix.Desktop.Services.Auth
 
         public bool ForgivePeriod { get; set; }
 
+        public bool CommunityHeaderActive { get; set; }
+
+        public DateTime? HeaderFreeUntil { get; set; }
+
 
         public bool? ValidatingCertificate {
             get;

@@ -28,7 +28,7 @@ public class ProxyState
         // Global skipping of decryption overrides the BouncyCastle choice.
         if (!setting.GlobalSkipSslDecryption)
         {
-            sslConfig = setting.UseBouncyCastle ? SslConfig.BouncyCastle : SslConfig.CSharp;
+            sslConfig = setting.UseBouncyCastle ? SslConfig.BouncyCastle : SslConfig.OsDefault;
         }
 
         // OutOfProcCapture only matters when CaptureRawPacket is set.

@@ -15,7 +15,7 @@ public class SaveFilterHistory
     /// <summary>
     /// Unset means 10; a non-integer value makes type initialization throw.
     /// </summary>
-    private static readonly int MaxHistoryLength = int.Parse(Environment.GetEnvironmentVariable("FLUXZYD_MAX_SAVE_FILTER_HISTORY") ?? "10");
+    private static readonly int MaxHistoryLength = int.Parse(Environment.GetEnvironmentVariable("DRARETIX_MAX_SAVE_FILTER_HISTORY") ?? "10");
 
     public List<Filter> Filters { get; }
 

@@ -36,7 +36,7 @@ public sealed class ArchiveSecurityProperties : ISecurityArchiveProperties
         return fileState == null ? null : Read(fileState, key);
     }
 
-    public async Task<bool> WriteAsync(string key, string value)
+    public async Task<bool> WriteAsync(string key, string? value)
     {
         var fileState = await _fileStates.FirstOrDefaultAsync();
 

@@ -1027,7 +1027,7 @@ public sealed partial class SecurityFindingIndex : IDisposable
         {
             var finding = findings[i];
             // Global-scope findings are marked but never count toward the exchange's badge.
-            var global = finding.Check.Scope == SecurityFindingScope.Global;
+            var global = finding.Check.Scope == SecurityFindingScope.Connection;
             marks[i] = new FindingMark(
                 _checkIndexes[finding.Check], finding.Severity, finding.Muted, finding.ThirdParty, global);
 

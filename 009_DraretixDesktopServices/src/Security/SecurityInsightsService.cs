@@ -79,7 +79,7 @@ public class SecurityGroupReport
 /// <summary>The checks that fired on one server.</summary>
 public class SecurityHostReport
 {
-    public SecurityHostReport(string host, bool thirdParty, string severity, int severityRank, List<SecurityGroupReport> groups)
+    public SecurityHostReport(string host, bool thirdParty, string? severity, int severityRank, List<SecurityGroupReport> groups)
     {
         Host         = host;
         ThirdParty   = thirdParty;
@@ -90,7 +90,7 @@ public class SecurityHostReport
 
     public string Host { get; }
     public bool ThirdParty { get; }
-    public string Severity { get; }
+    public string? Severity { get; }
     public int SeverityRank { get; }
     public List<SecurityGroupReport> Groups { get; }
 }

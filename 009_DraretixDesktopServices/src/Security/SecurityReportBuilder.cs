@@ -70,7 +70,7 @@ public sealed class SecurityReportBuilder : IDisposable
 
         // BuildAsync is not async, so this check and the request parsing below throw synchronously
         // to the caller instead of returning a faulted task.
-        if (_settings.Current.Mode == SecurityInsightsMode.Off)
+        if (_settings.Current.Mode == SecurityAnalysisMode.Off)
         {
             throw new DesktopException(
                 "Security insights are switched off. Turn them on in Settings > Security insights.");

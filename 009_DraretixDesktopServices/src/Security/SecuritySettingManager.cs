@@ -184,7 +184,7 @@ public sealed class SecuritySettingManager : IDisposable
     /// "Api" and Key "k1" matches ("api", check, null) and ("api", check, "k1"), but not ("api",
     /// check, "K1").
     /// </summary>
-    internal static bool Matches(SecurityMuteSetting mute, string host, string checkId, string key) =>
+    internal static bool Matches(SecurityMuteSetting mute, string host, string checkId, string? key) =>
         mute.Host.Equals(host, StringComparison.OrdinalIgnoreCase)
         && mute.CheckId.Equals(checkId, StringComparison.OrdinalIgnoreCase)
         // A null or empty key matches every key on the same host and check.

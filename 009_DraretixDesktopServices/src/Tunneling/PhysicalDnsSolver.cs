@@ -117,7 +117,7 @@ public sealed class PhysicalDnsSolver : IDnsSolver
     private static byte[] BuildQuery(string host, ushort qtype, ushort transactionId)
     {
         var labels = host.TrimEnd('.').Split('.');
-        var buffer = new byte[12 + host.TrimEnd('.').Length + labels.Length + 1 + 4];
+        var buffer = new byte[12 + host.TrimEnd('.').Length + 2 + 4];
 
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(0), transactionId); // transaction id
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(2), 0x0100); // recursion desired

@@ -1,14 +1,15 @@
-/*
- * Editor choices, where ShellExecute means the system's default handler opens the content.
- */
-using Draretix.Desktop.Services.Utils;
+using System.Text.Json.Serialization;
 
-namespace Draretix.Desktop.Services.UiSettings;
-
-[TypingsExport]
-public enum ExternalEditorType
+namespace Draretix.Desktop.Services.UiSettings
 {
-    ShellExecute,
-    TextEditor,
-    Custom
+    /// <summary>
+    /// Serialized by name, so renaming a member breaks saved settings.
+    /// </summary>
+    [JsonConverter(typeof(JsonStringEnumConverter))]
+    public enum ExternalEditorType
+    {
+        ShellExecute,
+        TextEditor,
+        Custom
+    }
 }

@@ -57,14 +57,14 @@ public class LlmRequestProducer : IExtraFormattingProducer
                 return null;
 
             var result = new LlmRequestResult(
-                provider == LlmProvider.OpenAI ? "OpenAI Request" : "Claude Request", provider);
+                provider == LlmProvider.OpenAi ? "OpenAI Request" : "Claude Request", provider);
 
             result.Model               = GetString(root, "model");
             result.Temperature         = GetDouble(root, "temperature");
             result.TopP                = GetDouble(root, "top_p");
             result.Stream              = GetBool(root, "stream");
 
-            if (provider == LlmProvider.OpenAI)
+            if (provider == LlmProvider.OpenAi)
             {
                 result.Seed            = GetLong(root, "seed");
                 // The newer max_completion_tokens field wins; max_tokens is read only when the
@@ -99,7 +99,7 @@ public class LlmRequestProducer : IExtraFormattingProducer
     private static void ExtractSystemPrompt(
         JsonElement root, LlmProvider provider, LlmRequestResult result)
     {
-        if (provider == LlmProvider.OpenAI)
+        if (provider == LlmProvider.OpenAi)
         {
             if (!root.TryGetProperty("messages", out var messages) ||
                 messages.ValueKind != JsonValueKind.Array)
@@ -169,7 +169,7 @@ public class LlmRequestProducer : IExtraFormattingProducer
             var role = GetString(msg, "role") ?? "(unknown)";
 
             // OpenAI appends the system prompt into the same array; already extracted separately.
-            if (provider == LlmProvider.OpenAI &&
+            if (provider == LlmProvider.OpenAi &&
                 string.Equals(role, "system", StringComparison.Ordinal))
                 continue;
 
@@ -203,7 +203,7 @@ public class LlmRequestProducer : IExtraFormattingProducer
 
             string? name, description;
 
-            if (provider == LlmProvider.OpenAI)
+            if (provider == LlmProvider.OpenAi)
             {
                 // OpenAI tool entries nest the declaration under "function"; entries of any other
                 // shape are skipped and not counted.
@@ -236,7 +236,7 @@ public class LlmRequestProducer : IExtraFormattingProducer
         if (!root.TryGetProperty("tool_choice", out var toolChoice))
             return;
 
-        if (provider == LlmProvider.OpenAI)
+        if (provider == LlmProvider.OpenAi)
         {
             switch (toolChoice.ValueKind)
             {
@@ -288,7 +288,7 @@ public class LlmRequestProducer : IExtraFormattingProducer
         {
             if (msg.ValueKind != JsonValueKind.Object) continue;
 
-            if (provider == LlmProvider.OpenAI)
+            if (provider == LlmProvider.OpenAi)
             {
                 if (!string.Equals(GetString(msg, "role"), "tool", StringComparison.Ordinal))
                     continue;

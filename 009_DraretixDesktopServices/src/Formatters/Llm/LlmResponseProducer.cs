@@ -89,7 +89,7 @@ public class LlmResponseProducer : IExtraFormattingProducer
                         exchangeInfo.FullUrl, requestRoot, root, out var provider))
                     return null;
 
-                var providerLabel = provider == LlmProvider.OpenAI
+                var providerLabel = provider == LlmProvider.OpenAi
                     ? "OpenAI Response"
                     : "Claude Response";
 
@@ -103,7 +103,7 @@ public class LlmResponseProducer : IExtraFormattingProducer
                     RequestIdHeader = ReadRequestIdHeader(exchangeInfo, provider),
                 };
 
-                if (provider == LlmProvider.OpenAI)
+                if (provider == LlmProvider.OpenAi)
                     FillOpenAi(root, result);
                 else
                     FillClaude(root, result);
@@ -927,7 +927,7 @@ public class LlmResponseProducer : IExtraFormattingProducer
 
         // Each provider reports its request id under a different header name. The lookup ignores
         // case and returns the first match.
-        var name = provider == LlmProvider.OpenAI ? "x-request-id" : "request-id";
+        var name = provider == LlmProvider.OpenAi ? "x-request-id" : "request-id";
 
         foreach (var header in headers)
         {

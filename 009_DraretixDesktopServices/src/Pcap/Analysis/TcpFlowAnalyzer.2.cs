@@ -270,7 +270,7 @@ public sealed class TcpFlowAnalyzer
                     {
                         self.Stats.OutOfOrderSegments++;
                         self.GapStartRel = null;
-                        AddEvent(TcpEventKind.OutOfOrderFill, direction, packet,
+                        AddEvent(TcpEventKind.OutOfOrder, direction, packet,
                             $"seq {startRel} arrived {(packet.TimestampUtc - self.GapAt).TotalMilliseconds:F1} ms after the gap");
                     }
                     else if (peer.DupAckRun >= 3 && peer.HasLastAck && startRel == peer.LastAckRel)

@@ -1,0 +1,3 @@
+namespace Draretix.Desktop.Launcher;
+
+public record HookableApplicationExecutionResult(bool Success, string? Message);

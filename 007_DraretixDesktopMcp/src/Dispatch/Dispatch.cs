@@ -1,0 +1,3 @@
+namespace Draretix.Desktop.Mcp.Dispatch
+{
+}

@@ -1,0 +1,9 @@
+namespace Draretix.Desktop.Services.Models
+{
+    public class PcapExportRequest
+    {
+        public string FileName { get; set; } = string.Empty;
+
+        public PcapExportPolicy Policy { get; set; }
+    }
+}
