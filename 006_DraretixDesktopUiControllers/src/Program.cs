@@ -32,6 +32,7 @@ var systemProxyStates = new ReplaySubject<SystemProxyState>(1);
 
 // Settings, the session (a fresh working directory under the data root), rules, capture analysis.
 services.AddDraretixSession();
+services.AddSingleton(s => s.GetRequiredService<FileStateManager>().ProvidedObservable); // TEMP-M until d1 fixes AddDraretixSession
 services.AddDraretixSecurity();
 services.AddClipboardOperationService();
 

@@ -48,22 +48,25 @@ public static class PExec
 
         using (process) {
             var stdoutTask = process.StandardOutput.ReadToEndAsync();
-            var stderrTask = process.StandardError.ReadToEndAsync();
+            // Read only so that the program never blocks on a full error pipe.
+            _ = process.StandardError.ReadToEndAsync();
 
             using var timeoutSource = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
 
             try {
                 await process.WaitForExitAsync(timeoutSource.Token);
+
+                // A child the program left running may hold its output open: that wait is bounded too.
+                var stdout = await stdoutTask.WaitAsync(timeoutSource.Token);
+
+                return process.ExitCode == 0 ? stdout : null;
             }
             catch (OperationCanceledException) {
-                process.Kill(true);
+                if (!process.HasExited)
+                    process.Kill(true);
+
                 return null;
             }
-
-            var stdout = await stdoutTask;
-            await stderrTask;
-
-            return process.ExitCode == 0 ? stdout : null;
         }
     }
 
@@ -110,10 +113,7 @@ public static class PExec
             try {
                 realDirectory = Directory.ResolveLinkTarget(directory, true)?.FullName ?? Path.GetFullPath(directory);
             }
-            catch (IOException) {
-                continue;
-            }
-            catch (ArgumentException) {
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException) {
                 continue;
             }
 
