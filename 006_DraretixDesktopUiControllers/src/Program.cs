@@ -1,6 +1,7 @@
 using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using Draretix.Clients;
 using Draretix.Desktop.Launcher;
 using Draretix.Desktop.Mcp;
 using Draretix.Desktop.Mcp.Prompts;
@@ -13,13 +14,16 @@ using Draretix.Desktop.Services.Auth.Utils;
 using Draretix.Desktop.Services.Clipboard;
 using Draretix.Desktop.Services.Models;
 using Draretix.Desktop.Services.Security;
+using Draretix.Desktop.Services.Tunneling;
 using Draretix.Desktop.Services.UiSettings;
 using Draretix.Desktop.Ui;
 using Draretix.Formatters.Metrics;
 using Draretix.Rules;
 using Draretix.Stubs.ProxyEngine;
 using Draretix.Utils.Curl;
+using Draretix.Utils.ProcessTracking;
 using ModelContextProtocol;
+using ModelContextProtocol.AspNetCore;
 using ModelContextProtocol.Protocol;
 
 // The backend: the UI API under api/, MCP at /mcp, and the proxy (stand-in) recording into the open session.
@@ -32,7 +36,7 @@ var systemProxyStates = new ReplaySubject<SystemProxyState>(1);
 
 // Settings, the session (a fresh working directory under the data root), rules, capture analysis.
 services.AddDraretixSession();
-services.AddSingleton(s => s.GetRequiredService<FileStateManager>().ProvidedObservable); // TEMP-M until d1 fixes AddDraretixSession
+services.AddProxylessCapture();
 services.AddDraretixSecurity();
 services.AddClipboardOperationService();
 
@@ -63,27 +67,20 @@ services.AddSingleton<ExchangeMetricBuilder>();
 
 services.AddControllers(options => options.Filters.Add<DesktopExceptionFilter>());
 
-#pragma warning disable MCPEXP002 // RunSessionHandler is experimental
 services.AddMcpServer(options => options.ServerInfo = new Implementation
     {
         Name = "draretix",
         Version = Environment.GetEnvironmentVariable("DraretixDesktopVersion") ?? "0.0.0"
     })
-    .WithHttpTransport(options => options.RunSessionHandler = async (context, server, token) =>
+    .WithHttpTransport(options =>
     {
-        var activity = context.RequestServices.GetRequiredService<McpActivity>();
-        activity.SessionStarted(server.SessionId);
-
-        try
-        {
-            await server.RunAsync(token);
-        }
-        finally
-        {
-            activity.SessionEnded(server.SessionId);
-        }
-    })
+        // Clients of the initialize handshake get a session (recorded with its lifetime), newer ones are served per
+        // request (recorded by their calls).
+        options.SessionMode = HttpServerSessionMode.StatefulForInitializeClients;
+#pragma warning disable MCPEXP002 // RunSessionHandler is experimental
+        options.RunSessionHandler = RunSession;
 #pragma warning restore MCPEXP002
+    })
     .WithTools<ExchangeTools>()
     .WithTools<SessionTools>()
     .WithTools<PcapTools>()
@@ -113,10 +110,8 @@ services.AddMcpServer(options => options.ServerInfo = new Implementation
         }
     }));
 
-Console.Error.WriteLine("MARK0");
 var app = builder.Build();
 
-Console.Error.WriteLine("MARK1");
 app.Services.InitDraretixSecurity();
 
 // MCP is refused unless access is on (DRARETIX_MCP=1 or the setting), and then needs the token when one is set.
@@ -151,23 +146,21 @@ app.UseWhen(context => context.Request.Path.StartsWithSegments("/mcp"), branch =
 }));
 
 app.MapControllers();
-Console.Error.WriteLine("MARK2");
 app.MapMcp("/mcp");
 
-// The proxy (stand-in) records into the writer of the open session and applies the active rules.
+// The proxy (stand-in) records into the writer of the open session and applies the active rules; the proxyless
+// tunnel's process resolver and DNS solver serve its connections.
 var settingManager = app.Services.GetRequiredService<DraretixSettingManager>();
 var fileStateManager = app.Services.GetRequiredService<FileStateManager>();
 var activeRules = new List<Rule>();
 using var activeRulesSubscription = app.Services.GetRequiredService<IObservable<List<Rule>>>()
     .Subscribe(rules => activeRules = rules);
 
-Console.Error.WriteLine("MARK3");
 var setting = settingManager.Current.StartupSetting;
-Console.Error.WriteLine("MARK4");
 await app.Services.GetRequiredService<BootstrapShellScriptBuilder>().ConfigureMockingRule(setting);
 
-Console.Error.WriteLine("MARK5");
-await using var proxy = new Proxy(setting, () => fileStateManager.Current.ContentOperation.Writer, () => activeRules);
+await using var proxy = new Proxy(setting, () => fileStateManager.Current.ContentOperation.Writer, () => activeRules,
+    app.Services.GetRequiredService<IProcessInfoResolver>(), app.Services.GetRequiredService<IDnsSolver>().SolveDns);
 
 try
 {
@@ -183,8 +176,24 @@ catch (SocketException ex)
     systemProxyStates.OnNext(new SystemProxyState("", 0, false));
 }
 
-Console.Error.WriteLine("MARK6");
 app.Lifetime.ApplicationStarted.Register(() => McpDiscovery.Write(app.Urls));
 app.Lifetime.ApplicationStopping.Register(McpDiscovery.Delete);
 
 await app.RunAsync();
+
+#pragma warning disable MCPEXP002
+static async Task RunSession(HttpContext context, ModelContextProtocol.Server.McpServer server, CancellationToken token)
+{
+    var activity = context.RequestServices.GetRequiredService<McpActivity>();
+    activity.SessionStarted(server.SessionId);
+
+    try
+    {
+        await server.RunAsync(token);
+    }
+    finally
+    {
+        activity.SessionEnded(server.SessionId);
+    }
+}
+#pragma warning restore MCPEXP002

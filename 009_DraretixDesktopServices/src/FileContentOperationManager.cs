@@ -80,14 +80,19 @@ public class FileContentOperationManager : IFileContentOperationManager, IExchan
     }
 
     /// <summary>
-    /// Removes the exchanges from the index; the archive keeps its files until the session is
-    /// saved elsewhere.
+    /// Removes the exchanges from the index and their records and bodies from the archive.
     /// </summary>
     public void Delete(FileContentDelete deleteOp)
     {
         lock (_sync) {
-            foreach (var id in deleteOp.Identifiers)
+            foreach (var id in deleteOp.Identifiers) {
                 _exchanges.Remove(id);
+
+                var exchangeDirectory = Path.GetDirectoryName(DirectoryArchiveHelper.GetExchangePath(State.WorkingDirectory, id))!;
+
+                if (Directory.Exists(exchangeDirectory))
+                    Directory.Delete(exchangeDirectory, true);
+            }
 
             Publish();
         }

@@ -21,8 +21,8 @@ public static class SessionServiceCollectionExtensions
 
         services.AddSingleton<FileContentUpdateManager>();
         services.AddSingleton(s => new FileStateManager(s.GetRequiredService<FileContentUpdateManager>(), workingDirectory));
+        // Also serves IObservable<FileState?>: nullable annotations are the same runtime type.
         services.AddSingleton(s => s.GetRequiredService<FileStateManager>().ProvidedObservable);
-        services.AddSingleton<IObservable<FileState?>>(s => s.GetRequiredService<IObservable<FileState>>());
         services.AddSingleton<IObservable<FileContentOperationManager?>>(s =>
             s.GetRequiredService<IObservable<FileState>>().Select(f => f.ContentOperation));
         services.AddSingleton<IObservable<TrunkState>>(s =>

@@ -44,8 +44,9 @@ public sealed class KnowledgeBase
     }
 
     /// <summary>
-    /// Sections ranked by the number of distinct question words they contain (a word in the title counts twice).
-    /// Sections that contain none are left out.
+    /// Sections ranked by the question words they contain, a word weighing less the more sections contain it, and
+    /// twice in a section title. A word matches the words it begins ("rule" matches "rules"). Sections that contain
+    /// none are left out.
     /// </summary>
     public List<HelpHit> Search(string question, int limit)
     {
@@ -54,8 +55,19 @@ public sealed class KnowledgeBase
         if (words.Count == 0)
             return new List<HelpHit>();
 
-        return _sections
-            .Select(s => (Section: s, Score: Score(s, words)))
+        var sections = _sections
+            .Select(s => (Section: s, Title: Words(s.Title).ToList(), Content: Words(s.Content).ToList()))
+            .ToList();
+
+        var weights = words.ToDictionary(w => w, w =>
+        {
+            var containing = sections.Count(s => Matches(s.Title, w) || Matches(s.Content, w));
+            return containing == 0 ? 0 : Math.Log((sections.Count + 1.0) / containing);
+        });
+
+        return sections
+            .Select(s => (s.Section, Score: words.Sum(w =>
+                weights[w] * ((Matches(s.Title, w) ? 2 : 0) + (Matches(s.Content, w) ? 1 : 0)))))
             .Where(s => s.Score > 0)
             .OrderByDescending(s => s.Score)
             .Take(limit)
@@ -63,16 +75,11 @@ public sealed class KnowledgeBase
             .ToList();
     }
 
-    private static int Score(HelpHit section, List<string> words)
-    {
-        var title = Words(section.Title).ToHashSet();
-        var content = Words(section.Content).ToHashSet();
-
-        return words.Sum(w => (title.Contains(w) ? 2 : 0) + (content.Contains(w) ? 1 : 0));
-    }
+    private static bool Matches(List<string> words, string word)
+        => words.Any(w => w.StartsWith(word, StringComparison.Ordinal));
 
     private static IEnumerable<string> Words(string text)
-        => Regex.Matches(text.ToLowerInvariant(), "[a-z0-9_]+").Select(m => m.Value);
+        => Regex.Matches(text.ToLowerInvariant(), "[a-z0-9]+").Select(m => m.Value);
 
     private static Doc Load(Assembly assembly, string resourceName)
     {

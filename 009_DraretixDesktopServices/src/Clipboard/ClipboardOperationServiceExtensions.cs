@@ -12,6 +12,9 @@ public static class ClipboardOperationServiceExtensions
         services.AddKeyedSingleton<IClipboardOperation, TextCopyClipboardOperation>("native");
 
         services.AddSingleton<ClipboardOperationFactory>();
+        // The watcher polls through the aggregator, which copies and pastes with the core manager.
+        services.AddSingleton<Draretix.Clipboard.ClipboardManager>();
+        services.AddSingleton<ClipboardAggregator>();
         services.AddSingleton<ClipboardStateWatcher>();
 
         // Registered as transient, yet it always returns the factory's single chosen instance.

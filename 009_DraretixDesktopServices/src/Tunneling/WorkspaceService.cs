@@ -22,16 +22,19 @@ using Microsoft.Extensions.Logging;
 namespace Draretix.Desktop.Services.Tunneling;
 
 /// <summary>
-/// Starts and stops the proxyless tunnel as the workspace's setting asks, once the proxy is bound.
+/// Starts and stops the proxyless tunnel as the workspace's setting asks, once the proxy is bound. It runs from its
+/// construction, i.e. as soon as the proxy engine asks for its DNS solver.
 /// </summary>
 public sealed class WorkspaceService : IDnsSolver, IDisposable
 {
     private readonly ProxylessTunnelManager _tunnelManager;
-    private readonly IObservable<DraretixSettingsHolder> _settings;
-    private readonly IObservable<ProxyState> _proxyStates;
     private readonly ILogger<WorkspaceService> _logger;
+    /// <summary>
+    /// One sync at a time, so the uplink is never read while another sync is starting the tunnel.
+    /// </summary>
+    private readonly SemaphoreSlim _syncGate = new(1, 1);
 
-    private IDisposable? _subscription;
+    private readonly IDisposable _subscription;
     private volatile PhysicalDnsSolver? _physicalDnsSolver;
 
     public WorkspaceService(
@@ -41,30 +44,20 @@ public sealed class WorkspaceService : IDnsSolver, IDisposable
         ILogger<WorkspaceService> logger)
     {
         _tunnelManager = tunnelManager;
-        _settings = settings;
-        _proxyStates = proxyStates;
         _logger = logger;
-    }
 
-    public Task StartAsync(CancellationToken cancellationToken)
-    {
-        // The sync starts on the publishing thread; the manager's gate orders overlapping calls.
-        _subscription = _settings
-            .CombineLatest(_proxyStates, (setting, proxyState) => (setting, proxyState))
+        // Syncs once both the setting and the proxy's state are known, then on each change of either. A sync starts
+        // on the publishing thread; later overlapping ones wait their turn. The tunnel itself is stopped when the
+        // manager is disposed.
+        _subscription = settings
+            .CombineLatest(proxyStates, (setting, proxyState) => (setting, proxyState))
             .Subscribe(next => _ = SyncAsync(next.setting, next.proxyState));
-
-        return Task.CompletedTask;
-    }
-
-    public async Task StopAsync(CancellationToken cancellationToken)
-    {
-        Dispose();
-        await _tunnelManager.StopAsync().ConfigureAwait(false);
-        _physicalDnsSolver = null;
     }
 
     private async Task SyncAsync(DraretixSettingsHolder setting, ProxyState proxyState)
     {
+        await _syncGate.WaitAsync().ConfigureAwait(false);
+
         try
         {
             var endpoint = GetSocks5Endpoint(proxyState);
@@ -96,6 +89,10 @@ public sealed class WorkspaceService : IDnsSolver, IDisposable
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Proxyless tunnel sync failed");
+        }
+        finally
+        {
+            _syncGate.Release();
         }
     }
 
@@ -141,11 +138,7 @@ public sealed class WorkspaceService : IDnsSolver, IDisposable
         return (await Dns.GetHostAddressesAsync(hostName).ConfigureAwait(false)).First();
     }
 
-    public void Dispose()
-    {
-        _subscription?.Dispose();
-        _subscription = null;
-    }
+    public void Dispose() => _subscription.Dispose();
 }
 
 public static class ProxylessCaptureServiceCollectionExtensions

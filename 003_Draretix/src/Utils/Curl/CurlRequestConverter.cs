@@ -70,8 +70,9 @@ public class CurlRequestConverter
         return fileName;
     }
 
+    /// <summary>Options (-X, --data-binary...) as they are, every value quoted.</summary>
     private static string Flatten(IEnumerable<string> args, Func<string, string> quote)
-        => "curl " + string.Join(" ", args.Select(quote));
+        => "curl " + string.Join(" ", args.Select(a => a.StartsWith('-') && a.All(c => c == '-' || char.IsAsciiLetter(c)) ? a : quote(a)));
 
     private static string BashQuote(string value) => "'" + value.Replace("'", "'\\''") + "'";
 
