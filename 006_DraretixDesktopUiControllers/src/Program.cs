@@ -43,6 +43,7 @@ services.AddClipboardOperationService();
 services.AddSingleton<IObservable<ProxyState>>(proxyStates);
 services.AddSingleton<IObservable<SystemProxyState>>(systemProxyStates);
 services.AddSingleton<UiSettingHolder>();
+services.AddSingleton<DirectoryDeletionProvider>();
 
 services.AddSingleton<HookableApplicationManager>();
 services.AddSingleton<HookableApplicationOptionBuilder>();
@@ -175,6 +176,10 @@ catch (SocketException ex)
     proxyStates.OnNext(new ProxyState(ex.Message));
     systemProxyStates.OnNext(new SystemProxyState("", 0, false));
 }
+
+// Background work: the clipboard watcher and the purge of old capture directories.
+await app.Services.GetRequiredService<ClipboardStateWatcher>().Run(app.Lifetime.ApplicationStopping);
+app.Services.GetRequiredService<DirectoryDeletionProvider>().RunDeletionLoop(app.Lifetime.ApplicationStopping);
 
 app.Lifetime.ApplicationStarted.Register(() => McpDiscovery.Write(app.Urls));
 app.Lifetime.ApplicationStopping.Register(McpDiscovery.Delete);

@@ -5,7 +5,8 @@ namespace Draretix.Desktop.Services;
 
 /// <summary>
 /// Publishes the open capture. The session starts on a fresh working directory under
-/// PathConfig.RootDirectory/temp/sessions unless a directory is given.
+/// PathConfig.RootDirectory/temp/expand (capture-*, where DirectoryDeletionProvider purges old ones) unless a
+/// directory is given.
 /// </summary>
 public class FileStateManager : ObservableProvider<FileState>
 {
@@ -14,7 +15,7 @@ public class FileStateManager : ObservableProvider<FileState>
         UpdateManager = updateManager;
 
         workingDirectory ??= Path.Combine(Environment.ExpandEnvironmentVariables(PathConfig.RootDirectory),
-            "temp", "sessions", Guid.NewGuid().ToString("N"));
+            "temp", "expand", "capture-" + Guid.NewGuid().ToString("N"));
 
         Directory.CreateDirectory(workingDirectory);
 

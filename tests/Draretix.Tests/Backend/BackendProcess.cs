@@ -38,7 +38,7 @@ public sealed class BackendProcess : IAsyncDisposable
     public bool Exited => _process.HasExited;
 
     /// <summary>The session's working directory (the only one under the data root).</summary>
-    public string WorkingDirectory => Directory.GetDirectories(Path.Combine(DataRoot, "temp", "sessions")).Single();
+    public string WorkingDirectory => Directory.GetDirectories(Path.Combine(DataRoot, "temp", "expand"), "capture-*").Single();
 
     public static int FreePort()
     {
