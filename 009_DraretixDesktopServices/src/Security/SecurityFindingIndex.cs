@@ -1026,7 +1026,7 @@ public sealed partial class SecurityFindingIndex : IDisposable
         for (var i = 0; i < findings.Count; i++)
         {
             var finding = findings[i];
-            // Global-scope findings are marked but never count toward the exchange's badge.
+            // Connection-scope findings are marked but never count toward the exchange's badge.
             var global = finding.Check.Scope == SecurityFindingScope.Connection;
             marks[i] = new FindingMark(
                 _checkIndexes[finding.Check], finding.Severity, finding.Muted, finding.ThirdParty, global);
