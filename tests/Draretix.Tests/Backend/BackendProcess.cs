@@ -1,12 +1,11 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using Xunit;
+using static Draretix.Tests.Common.Namespaces;
 
 namespace Draretix.Tests.Backend;
 
@@ -39,15 +38,6 @@ public sealed class BackendProcess : IAsyncDisposable
 
     /// <summary>The session's working directory (the only one under the data root).</summary>
     public string WorkingDirectory => Directory.GetDirectories(Path.Combine(DataRoot, "temp", "expand"), "capture-*").Single();
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <param name="mcpEnvironment">Starts with DRARETIX_MCP=1.</param>
     /// <param name="proxyPort">The proxy port to configure; a free one when null.</param>

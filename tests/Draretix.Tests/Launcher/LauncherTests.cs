@@ -22,6 +22,8 @@ public sealed class LauncherEnvironment : IDisposable
 
     public string TempDirectory { get; } = Directory.CreateTempSubdirectory("drx-launcher-").FullName;
 
+    private readonly int _display = Enumerable.Range(90, 50).First(n => !File.Exists($"/tmp/.X11-unix/X{n}") && !File.Exists($"/tmp/.X{n}-lock"));
+
     public LauncherEnvironment()
     {
         Directory.CreateDirectory($"/etc/netns/{Namespace}");
@@ -29,14 +31,13 @@ public sealed class LauncherEnvironment : IDisposable
         Run("ip", $"netns add {Namespace}");
         Run("ip", $"netns exec {Namespace} ip link set lo up");
 
-        var display = Enumerable.Range(90, 50).First(n => !File.Exists($"/tmp/.X11-unix/X{n}") && !File.Exists($"/tmp/.X{n}-lock"));
-        Process.Start(new ProcessStartInfo("ip", $"netns exec {Namespace} Xvfb :{display} -nolisten tcp") {
+        Process.Start(new ProcessStartInfo("ip", $"netns exec {Namespace} Xvfb :{_display} -nolisten tcp") {
             RedirectStandardError = true, RedirectStandardOutput = true
         });
-        for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{display}"); i++)
+        for (var i = 0; i < 100 && !File.Exists($"/tmp/.X11-unix/X{_display}"); i++)
             Thread.Sleep(100);
 
-        SetVariable("DISPLAY", $":{display}");
+        SetVariable("DISPLAY", $":{_display}");
         SetVariable("MOZ_HEADLESS", "1");
         SetVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(TempDirectory, "data")).FullName);
     }
@@ -77,6 +78,9 @@ public sealed class LauncherEnvironment : IDisposable
         Thread.Sleep(500);
         Run("ip", $"netns del {Namespace}");
         Directory.Delete($"/etc/netns/{Namespace}", true);
+        // The killed Xvfb leaves its lock and socket behind.
+        File.Delete($"/tmp/.X{_display}-lock");
+        File.Delete($"/tmp/.X11-unix/X{_display}");
 
         foreach (var (name, value) in _savedVariables)
             Environment.SetEnvironmentVariable(name, value);

@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 using Draretix.Tests.Backend;
+using Draretix.Tests.Common;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using Xunit;
@@ -21,7 +22,7 @@ public sealed class McpBackendFixture : IAsyncLifetime
 
     public McpClient Client { get; private set; } = null!;
 
-    public int UpstreamPort { get; } = BackendProcess.FreePort();
+    public int UpstreamPort { get; } = Namespaces.FreePort();
 
     /// <summary>curl through the proxy; returns the status code (000 when curl itself failed).</summary>
     public async Task<string> Curl(string arguments)
@@ -98,7 +99,7 @@ public class McpToolsTests : IClassFixture<McpBackendFixture>
         Assert.Equal("200", await _fixture.Curl(_fixture.Url("/traffic/users")));
         Assert.Equal("201", await _fixture.Curl($"-d 'name=widget' {_fixture.Url("/traffic/items")}"));
         Assert.Equal("404", await _fixture.Curl(_fixture.Url("/traffic/missing")));
-        Assert.Equal("502", await _fixture.Curl($"http://127.0.0.1:{BackendProcess.FreePort()}/traffic/down"));
+        Assert.Equal("502", await _fixture.Curl($"http://127.0.0.1:{Namespaces.FreePort()}/traffic/down"));
 
         var page = await BackendProcess.CallOk(Client, "draretix_list_exchanges", Args(("url_contains", "/traffic/"), ("limit", 3)));
         Assert.Equal(4, page["totalMatched"]!.GetValue<int>());

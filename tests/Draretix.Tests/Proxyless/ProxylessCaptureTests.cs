@@ -4,13 +4,13 @@ using System.Net.Sockets;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
-using System.Runtime.InteropServices;
 using System.Text;
 using Draretix.Desktop.Services.Models;
 using Draretix.Desktop.Services.Tunneling;
 using Draretix.Readers;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
+using static Draretix.Tests.Common.Namespaces;
 
 namespace Draretix.Tests.Proxyless;
 
@@ -21,17 +21,8 @@ namespace Draretix.Tests.Proxyless;
 /// </summary>
 public class ProxylessCaptureTests
 {
-    private const int CloneFs = 0x200, CloneNewNs = 0x20000, CloneNewNet = 0x40000000;
     private const string WebAddress = "203.0.113.10", DnsAddress = "203.0.113.53", BypassedAddress = "198.51.100.7";
     private const string WebName = "web.pxl.test";
-
-    [DllImport("libc", SetLastError = true)] private static extern int setns(int fd, int nstype);
-    [DllImport("libc", SetLastError = true)] private static extern int unshare(int flags);
-    [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
-    [DllImport("libc")] private static extern int close(int fd);
-    [DllImport("libc")] private static extern uint geteuid();
-
-    private static bool CanRun => OperatingSystem.IsLinux() && geteuid() == 0 && File.Exists("/dev/net/tun");
 
     [Fact]
     public async Task Backend_records_tunnelled_traffic_of_the_namespace_but_not_bypassed_networks()
@@ -53,10 +44,10 @@ public class ProxylessCaptureTests
             await MakeNamespacesAsync(tun, web, tag, uplink: true);
             foreach (var address in new[] { WebAddress, DnsAddress, BypassedAddress })
                 Assert.Equal(0, (await RunAsync("ip", $"-n {web} addr add {address}/32 dev lo")).Exit);
-            server = InNamespace(() => new TcpListener(IPAddress.Any, 8080), web, null);
+            server = InNamespace(() => new TcpListener(IPAddress.Any, 8080), $"/run/netns/{web}");
             server.Start();
-            _ = ServeHttpAsync(server, stop.Token);
-            dns = InNamespace(() => new UdpClient(new IPEndPoint(IPAddress.Parse(DnsAddress), 53)), web, null);
+            _ = ServeHttpAsync(server, "pxl-hello", stop.Token);
+            dns = InNamespace(() => new UdpClient(new IPEndPoint(IPAddress.Parse(DnsAddress), 53)), $"/run/netns/{web}");
             _ = ServeDnsAsync(dns, stop.Token);
 
             // The setting as the backend reads it under its data root: proxyless capture on, one bypassed network.
@@ -137,14 +128,14 @@ public class ProxylessCaptureTests
             // Published from a thread inside the namespace: the sync starts the sidecar there.
             setting.ProxylessCapture = true;
             var failed = NextState(manager, s => s.Error != null);
-            InNamespace(() => { settings.OnNext(setting); return 0; }, tun, $"/proc/{holder.Id}/ns/mnt");
+            InNamespace(() => { settings.OnNext(setting); return 0; }, $"/run/netns/{tun}", $"/proc/{holder.Id}/ns/mnt");
             Assert.False((await failed).Active);
             Assert.Contains("No default route", (await failed).Error);
 
             Assert.Equal(0, (await RunAsync("ip", $"-n {tun} route add default via 10.98.0.2")).Exit);
             var before = await SnapshotAsync(tun);
             var active = NextState(manager, s => s.Active);
-            InNamespace(() => { settings.OnNext(setting); return 0; }, tun, $"/proc/{holder.Id}/ns/mnt");
+            InNamespace(() => { settings.OnNext(setting); return 0; }, $"/run/netns/{tun}", $"/proc/{holder.Id}/ns/mnt");
             Assert.Null((await active).Error);
             Assert.Equal(0, (await RunAsync("ip", $"-n {tun} link show draretix0")).Exit);
 
@@ -181,13 +172,6 @@ public class ProxylessCaptureTests
                      $"-n {web} link set pxb{tag} up", $"-n {web} link set lo up"
                  }.Concat(uplink ? new[] { $"-n {tun} route add default via 10.98.0.2" } : []))
             Assert.Equal(0, (await RunAsync("ip", command)).Exit);
-    }
-
-    private static async Task DeleteNamespacesAsync(string tun, string web)
-    {
-        await RunAsync("ip", $"netns del {tun}");
-        await RunAsync("ip", $"netns del {web}");
-        try { Directory.Delete($"/etc/netns/{tun}", true); } catch { }
     }
 
     /// <summary>The backend as /work/notes/backend-start.md starts it, inside the namespace, with its own data root.</summary>
@@ -228,61 +212,6 @@ public class ProxylessCaptureTests
         return result;
     }
 
-    /// <summary>Runs <paramref name="action"/> on a fresh thread that entered the given network (and mount) namespace.</summary>
-    private static T InNamespace<T>(Func<T> action, string netns, string? mountns)
-    {
-        T result = default!;
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                Enter($"/run/netns/{netns}", CloneNewNet);
-                // A thread may only change its mount namespace once it no longer shares its fs data.
-                if (mountns != null)
-                {
-                    if (unshare(CloneFs) < 0)
-                        throw new InvalidOperationException("unshare failed: " + Marshal.GetLastPInvokeError());
-                    Enter(mountns, CloneNewNs);
-                }
-                result = action();
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
-        });
-        thread.Start();
-        thread.Join();
-        return failure == null ? result : throw failure;
-    }
-
-    private static void Enter(string path, int type)
-    {
-        var fd = open(path, 0x80000);
-        if (fd < 0 || setns(fd, type) < 0)
-            throw new InvalidOperationException($"setns {path} failed: {Marshal.GetLastPInvokeError()}");
-        close(fd);
-    }
-
-    private static async Task ServeHttpAsync(TcpListener server, CancellationToken token)
-    {
-        while (!token.IsCancellationRequested)
-        {
-            using var client = await server.AcceptTcpClientAsync(token);
-            var stream = client.GetStream();
-            var buffer = new byte[4096];
-            var read = 0;
-            while (read < buffer.Length && !Encoding.ASCII.GetString(buffer, 0, read).Contains("\r\n\r\n"))
-            {
-                var n = await stream.ReadAsync(buffer.AsMemory(read), token);
-                if (n == 0) break;
-                read += n;
-            }
-            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 9\r\nConnection: close\r\n\r\npxl-hello"u8.ToArray(), token);
-        }
-    }
-
     /// <summary>Answers every A question with the web server's address, any other question with no record.</summary>
     private static async Task ServeDnsAsync(UdpClient udp, CancellationToken token)
     {
@@ -306,31 +235,5 @@ public class ProxylessCaptureTests
             byte[] answer = isA ? [0xC0, 12, 0, 1, 0, 1, 0, 0, 0, 60, 0, 4, 203, 0, 113, 10] : [];
             await udp.SendAsync(reply.Concat(answer).ToArray(), query.RemoteEndPoint, token);
         }
-    }
-
-    private static async Task<string> SnapshotAsync(string ns)
-    {
-        var text = new StringBuilder();
-        foreach (var command in new[] { "route show table all", "-6 route show table all", "rule show", "-6 rule show", "link show" })
-            text.AppendLine((await RunAsync("ip", $"-n {ns} {command}")).Out);
-        return text.ToString();
-    }
-
-    private static async Task<(int Exit, string Out, string Err)> RunAsync(string file, string arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, arguments)
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        try
-        {
-            await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
-        }
-        catch (TimeoutException)
-        {
-            process.Kill(true);
-            throw;
-        }
-        return (process.ExitCode, (await output).Trim(), (await error).Trim());
     }
 }

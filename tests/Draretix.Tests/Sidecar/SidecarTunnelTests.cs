@@ -2,11 +2,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text;
 using Draretix.Interop.Tun2socks.Cli;
 using Draretix.Interop.Tun2socks.Cli.Clients;
 using Xunit;
+using static Draretix.Tests.Common.Namespaces;
 
 namespace Draretix.Tests.Sidecar;
 
@@ -19,20 +18,13 @@ namespace Draretix.Tests.Sidecar;
 /// </summary>
 public class SidecarTunnelTests
 {
-    private const int CloneFs = 0x200, CloneNewNs = 0x20000, CloneNewNet = 0x40000000;
     private const string WebAddress = "203.0.113.10";
     private const string WebName = "web.t3.test";
-
-    [DllImport("libc", SetLastError = true)] private static extern int setns(int fd, int nstype);
-    [DllImport("libc", SetLastError = true)] private static extern int unshare(int flags);
-    [DllImport("libc", SetLastError = true)] private static extern int open(string path, int flags);
-    [DllImport("libc")] private static extern int close(int fd);
-    [DllImport("libc")] private static extern uint geteuid();
 
     [Fact]
     public async Task Sidecar_tunnels_curl_through_socks_and_restores_the_namespace()
     {
-        if (!OperatingSystem.IsLinux() || geteuid() != 0 || !File.Exists("/dev/net/tun"))
+        if (!CanRun)
             return;
 
         var tag = Guid.NewGuid().ToString("N")[..6];
@@ -66,9 +58,9 @@ public class SidecarTunnelTests
                      })
                 Assert.Equal(0, (await RunAsync("ip", command)).Exit);
 
-            server = InNamespace(() => new TcpListener(IPAddress.Any, 8080), $"/run/netns/{web}", null);
+            server = InNamespace(() => new TcpListener(IPAddress.Any, 8080), $"/run/netns/{web}");
             server.Start();
-            _ = ServeHttpAsync(server, stop.Token);
+            _ = ServeHttpAsync(server, "t3-hello", stop.Token);
 
             // The SOCKS server resolves the test name itself (its own /etc/hosts), so the tunnelled
             // app can only learn it through the tunnel's fake DNS.
@@ -114,74 +106,9 @@ public class SidecarTunnelTests
                 try { process?.Kill(); process?.WaitForExit(5000); } catch { }
                 process?.Dispose();
             }
-            await RunAsync("ip", $"netns del {tun}");
-            await RunAsync("ip", $"netns del {web}");
-            try { Directory.Delete(netnsDir, true); } catch { }
+            await DeleteNamespacesAsync(tun, web);
             File.Delete(hostsFile);
         }
-    }
-
-    /// <summary>Runs <paramref name="action"/> on a fresh thread that entered the given network (and
-    /// mount) namespace; processes forked and sockets made there belong to those namespaces.</summary>
-    private static T InNamespace<T>(Func<T> action, string netns, string? mountns)
-    {
-        T result = default!;
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                Enter(netns, CloneNewNet, null);
-                // A thread may only change its mount namespace once it no longer shares its fs data.
-                if (mountns != null)
-                    Enter(mountns, CloneNewNs, () => unshare(CloneFs));
-                result = action();
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
-        });
-        thread.Start();
-        thread.Join();
-
-        return failure == null ? result : throw failure;
-    }
-
-    private static void Enter(string path, int type, Func<int>? prepare)
-    {
-        if (prepare?.Invoke() is < 0)
-            throw new InvalidOperationException("unshare failed: " + Marshal.GetLastPInvokeError());
-        var fd = open(path, 0x80000);
-        if (fd < 0 || setns(fd, type) < 0)
-            throw new InvalidOperationException($"setns {path} failed: {Marshal.GetLastPInvokeError()}");
-        close(fd);
-    }
-
-    private static async Task ServeHttpAsync(TcpListener server, CancellationToken token)
-    {
-        while (!token.IsCancellationRequested)
-        {
-            using var client = await server.AcceptTcpClientAsync(token);
-            var stream = client.GetStream();
-            var buffer = new byte[4096];
-            var read = 0;
-            while (read < buffer.Length && !Encoding.ASCII.GetString(buffer, 0, read).Contains("\r\n\r\n"))
-            {
-                var n = await stream.ReadAsync(buffer.AsMemory(read), token);
-                if (n == 0) break;
-                read += n;
-            }
-            await stream.WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 8\r\nConnection: close\r\n\r\nt3-hello"u8.ToArray(), token);
-        }
-    }
-
-    private static async Task<string> SnapshotAsync(string ns)
-    {
-        var text = new StringBuilder();
-        foreach (var command in new[] { "route show table all", "-6 route show table all", "rule show", "-6 rule show", "link show" })
-            text.AppendLine((await RunAsync("ip", $"-n {ns} {command}")).Out);
-        return text.ToString();
     }
 
     private static Process Start(string file, string arguments, ConcurrentQueue<string>? output)
@@ -196,23 +123,5 @@ public class SidecarTunnelTests
             process.BeginErrorReadLine();
         }
         return process;
-    }
-
-    private static async Task<(int Exit, string Out, string Err)> RunAsync(string file, string arguments)
-    {
-        using var process = Process.Start(new ProcessStartInfo(file, arguments)
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        try
-        {
-            await process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
-        }
-        catch (TimeoutException)
-        {
-            process.Kill(true);
-            throw;
-        }
-        return (process.ExitCode, (await output).Trim(), (await error).Trim());
     }
 }

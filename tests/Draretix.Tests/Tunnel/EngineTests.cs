@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Channels;
 using Draretix.Net.Tun2socks;
 using Xunit;
+using static Draretix.Tests.Common.Namespaces;
 
 namespace Draretix.Tests.Tunnel;
 
@@ -251,15 +252,6 @@ public sealed class EngineTests : IClassFixture<EngineTests.Microsocks>
     }
 
     private static byte[] Pattern(int length) => Enumerable.Range(0, length).Select(i => (byte)(i * 7 % 251)).ToArray();
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     /// <summary>microsocks on a free loopback port, for the whole class.</summary>
     public sealed class Microsocks : IDisposable

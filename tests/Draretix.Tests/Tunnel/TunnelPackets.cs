@@ -1,8 +1,8 @@
 using Xunit;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Draretix.Net.Tun2socks.Internal.Ip;
 using Draretix.Net.Tun2socks.Internal.Tcp;
+using Draretix.Tests.Common;
 
 namespace Draretix.Tests.Tunnel;
 
@@ -58,40 +58,13 @@ internal static class TunnelPackets
 /// <summary>A network namespace made for one test (root); <see cref="Invoke{T}"/> runs code on a thread inside it.</summary>
 internal sealed class NetNamespace : IDisposable
 {
-    private const int CLONE_NEWNET = 0x40000000;
-
-    [DllImport("libc", SetLastError = true)]
-    private static extern int setns(int fd, int nstype);
-
     public string Name { get; } = "drxt" + Guid.NewGuid().ToString("N")[..8];
 
     public NetNamespace() => TunnelPackets.Run("ip", $"netns add {Name}");
 
     public void Ip(string args) => TunnelPackets.Run("ip", $"-n {Name} {args}");
 
-    public T Invoke<T>(Func<T> action)
-    {
-        T result = default!;
-        Exception? error = null;
-        var thread = new Thread(() =>
-        {
-            try
-            {
-                using var ns = File.OpenHandle($"/var/run/netns/{Name}");
-                Assert.Equal(0, setns((int)ns.DangerousGetHandle(), CLONE_NEWNET));
-                result = action();
-            }
-            catch (Exception ex)
-            {
-                error = ex;
-            }
-        });
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
-        if (error is not null)
-            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(error);
-        return result;
-    }
+    public T Invoke<T>(Func<T> action) => Namespaces.InNamespace(action, $"/var/run/netns/{Name}");
 
     public void Dispose() => TunnelPackets.Run("ip", $"netns del {Name}");
 }
