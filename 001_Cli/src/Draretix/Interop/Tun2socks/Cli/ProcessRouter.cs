@@ -157,7 +157,8 @@ internal sealed class ProcessRouter : IDisposable
             if (localAddress != null && localAddress.IsIPv4MappedToIPv6)
                 localAddress = localAddress.MapToIPv4();
 
-            if (address.Equals(localAddress))
+            // A socket in TIME_WAIT on the same endpoint has no owner (inode 0): look on.
+            if (address.Equals(localAddress) && fields[9] != "0")
                 return fields[9];
         }
 
