@@ -159,8 +159,10 @@ public class LauncherTests : IClassFixture<LauncherEnvironment>
         Assert.True(result.Success, result.Message);
 
         var profile = Path.Combine(_environment.TempDirectory, "data", ".draretix", "browsers", "Firefox", firefox.Version);
-        var pid = await WaitForProcess(p => ProcFile(p, "cmdline") is var c && c.Contains("-profile") && c.Contains(profile));
-        Assert.Contains("about:blank", ProcFile(pid, "cmdline"));
+        // Read once: the process may be gone by a second read.
+        string[] commandLine = [];
+        await WaitForProcess(p => (commandLine = ProcFile(p, "cmdline")).Contains("-profile") && commandLine.Contains(profile));
+        Assert.Contains("about:blank", commandLine);
 
         var preferences = await File.ReadAllTextAsync(Path.Combine(profile, "user.js"));
         Assert.Contains("\"network.proxy.ssl\", \"127.0.0.1\"", preferences);
@@ -184,9 +186,9 @@ public class LauncherTests : IClassFixture<LauncherEnvironment>
 
         Assert.True(result.Success, result.Message);
 
-        var pid = await WaitForProcess(p => ProcFile(p, "environ").Contains("DRARETIX_TEST_MARK=" + marker)
-                                            && ProcFile(p, "cmdline").Any(a => a.EndsWith("terminator")));
-        var environment = ProcFile(pid, "environ");
+        string[] environment = [];
+        await WaitForProcess(p => (environment = ProcFile(p, "environ")).Contains("DRARETIX_TEST_MARK=" + marker)
+                                  && ProcFile(p, "cmdline").Any(a => a.EndsWith("terminator")));
 
         Assert.Contains("HTTPS_PROXY=http://[::1]:18432", environment);
         Assert.Contains("http_proxy=http://custom:1", environment);

@@ -96,9 +96,9 @@ internal sealed class TcpReceiveQueue : IDisposable
                 pendingBytes = ReadInto(_pendingDestination.Span);
                 source = pending;
                 _pendingReader = null;
-                // The registration is disposed inside the lock so the cancellation callback cannot
-                // complete the same source after this point.
-                _pendingRegistration.Dispose();
+                // Unregister, not Dispose: Dispose waits for a callback already running, which waits
+                // for this lock. Such a callback finds its source gone and leaves it alone.
+                _pendingRegistration.Unregister();
                 _pendingDestination = default;
             }
         }
@@ -124,7 +124,7 @@ internal sealed class TcpReceiveQueue : IDisposable
             _completed = true;
             source = _pendingReader;
             _pendingReader = null;
-            _pendingRegistration.Dispose();
+            _pendingRegistration.Unregister();
             _pendingDestination = default;
         }
 
