@@ -28,8 +28,11 @@ public class ActionTemplateManager
         if (!_typeActions.TryGetValue(typeKind, out var typeAction))
             return false;
 
-        // Only action types with a parameterless constructor have a template instance.
-        if (Activator.CreateInstance(typeAction.Type, nonPublic: true) is not Draretix.Rules.Action action)
+        // The template instance comes from the shortest public constructor, its strings empty and other values at their defaults.
+        var parameters = typeAction.Type.GetConstructors().MinBy(c => c.GetParameters().Length)!.GetParameters()
+            .Select(p => p.ParameterType == typeof(string) ? "" : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null);
+
+        if (Activator.CreateInstance(typeAction.Type, parameters.ToArray()) is not Draretix.Rules.Action action)
             return false;
 
         description = new ActionFullDescription(action, typeAction.Metadata.LongDescription);

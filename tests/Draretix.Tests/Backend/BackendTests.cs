@@ -12,8 +12,8 @@ public class BackendTests
     {
         await using var backend = await BackendProcess.StartAsync(mcpEnvironment: false);
 
-        Assert.Equal("MockedResponseAction",
-            (await backend.GetJson("api/action/description/MockedResponseAction"))["description"]!["action"]!["typeKind"]!.GetValue<string>());
+        foreach (var kind in new[] { "MockedResponseAction", "AddRequestHeaderAction", "DelayAction" })
+            Assert.Equal(kind, (await backend.GetJson($"api/action/description/{kind}"))["description"]!["action"]!["typeKind"]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.NotFound, (await backend.Http.GetAsync("api/action/description/NoSuchAction")).StatusCode);
 
         var mocked = await backend.GetJson("api/action/properties/mocked-response");
