@@ -103,14 +103,9 @@ public sealed class BackendProcess : IAsyncDisposable
         }
     }
 
-    /// <summary>The backend built next to the tests, else the one built in the repository.</summary>
-    private static string FindBackend()
+    /// <summary>The backend in its own output folder in the repository, where users start it.</summary>
+    internal static string FindBackend()
     {
-        var local = Path.Combine(AppContext.BaseDirectory, "Draretix.Desktop.Ui.dll");
-
-        if (File.Exists(local) && File.Exists(Path.Combine(AppContext.BaseDirectory, "Draretix.Desktop.Ui.runtimeconfig.json")))
-            return local;
-
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
 
         for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)

@@ -182,7 +182,7 @@ public class ProxylessCaptureTests
             ArgumentList =
             {
                 "netns", "exec", ns, "env", $"DRARETIX_DESKTOP_DATA={dataRoot}", "dotnet",
-                Path.Combine(AppContext.BaseDirectory, "Draretix.Desktop.Ui.dll"), "--urls", "http://127.0.0.1:0"
+                Backend.BackendProcess.FindBackend(), "--urls", "http://127.0.0.1:0"
             },
             RedirectStandardOutput = true, RedirectStandardError = true
         };
