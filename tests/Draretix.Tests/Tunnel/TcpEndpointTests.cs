@@ -130,12 +130,16 @@ public class TcpEndpointTests
     }
 
     [Fact]
-    public void Segment_for_no_flow_is_answered_with_rst()
+    public void Segment_for_no_flow_is_answered_with_rst_but_a_rst_is_not()
     {
         Feed(FromApp(AppPort, 777, 4242, TcpFlags.Ack, payload: [1, 2, 3]));
 
         var rst = Assert.Single(TakeSent());
         Assert.Equal((TcpFlags.Rst | TcpFlags.Ack, 4242u, 780u), (rst.Flags, rst.Seq, rst.Ack));
         Assert.Equal(0, _endpoint.FlowCount);
+
+        // A RST for no flow is never answered.
+        Feed(FromApp(AppPort, 780, 4242, TcpFlags.Rst | TcpFlags.Ack));
+        Assert.Empty(TakeSent());
     }
 }

@@ -191,8 +191,14 @@ internal sealed partial class TcpEndpoint : IDisposable
         }
 
         var flags = TcpHeader.Flags(tcpSegment);
+        // An incoming RST for an unknown key is dropped silently; a RST is never answered with a RST.
+        if ((flags & TcpFlags.Rst) != 0)
+        {
+            return;
+        }
+
         var pureSyn = (flags & TcpFlags.Syn) != 0 && (flags & TcpFlags.Ack) == 0;
-        // A filter returning null counts as accept. The filter is skipped for non-SYN segments,
+        // A filter returning null counts as accept. The filter is skipped for other non-SYN segments,
         // which are reset without consulting it.
         if (!pureSyn || _acceptFilter?.Invoke(key) == false)
         {
