@@ -14,15 +14,15 @@ internal static class TcpOptions
 {
     /// <summary>
     /// Default MSS assumed when a SYN fails to advertise one (RFC 1122 §4.2.2.6):
-    /// dataLinkMTU (typically 1500) minus IPv4 header (20) minus TCP header (20).
+    /// the IPv4 minimum reassembly size (576) minus IPv4 and TCP headers (40).
     /// </summary>
-    public const ushort DefaultMssV4 = 1460;
+    public const ushort DefaultMssV4 = 536;
 
     /// <summary>
-    /// Default MSS assumed when a SYN fails to advertise one over IPv6:
-    /// dataLinkMTU (1500) minus IPv6 header (40) minus TCP header (20).
+    /// Default MSS assumed when a SYN fails to advertise one over IPv6 (RFC 9293 §3.7.1):
+    /// the IPv6 minimum MTU (1280) minus IPv6 and TCP headers (60).
     /// </summary>
-    public const ushort DefaultMssV6 = 1440;
+    public const ushort DefaultMssV6 = 1220;
 
     private const byte KindEndOfList = 0;
     private const byte KindNoOp = 1;
