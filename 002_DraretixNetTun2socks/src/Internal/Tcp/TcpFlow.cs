@@ -454,7 +454,7 @@ internal sealed class TcpFlow : IDisposable
             seq = _rcvNxt;
         }
 
-        // Trim what lies beyond the advertised window; DrainContiguous would drop it silently.
+        // Trim what lies beyond the advertised window.
         var room = (int)(_rcvNxt + window - seq);
         if (room <= 0)
             return;

@@ -82,12 +82,18 @@ internal sealed class TcpReassemblyQueue : IDisposable
 
             if (first.Seq == expectedSeq)
             {
-                // The bytes taken by Write are not checked here, so anything that does not fit in
-                // the receive queue is lost while expectedSeq still advances by the full length.
-                destination.Write(first.Buffer.AsSpan(0, first.Length));
+                // expectedSeq advances only by the bytes Write took; anything that does not fit in
+                // the receive queue stays queued for a later drain.
+                int written = destination.Write(first.Buffer.AsSpan(0, first.Length));
                 // Unsigned addition wraps modulo 2^32, which matches sequence space: 0xFFFFFFF0
                 // plus 32 gives 0x10.
-                expectedSeq += (uint)first.Length;
+                expectedSeq += (uint)written;
+
+                if (written < first.Length)
+                {
+                    TrimFront(first, written);
+                    break;
+                }
 
                 ArrayPool<byte>.Shared.Return(first.Buffer);
                 _pending.RemoveAt(0);
@@ -95,9 +101,17 @@ internal sealed class TcpReassemblyQueue : IDisposable
             }
 
             // Stale segment - already covered by an earlier write (e.g. caller
-            // wrote a longer chunk between queue inserts). Drop it.
+            // wrote a longer chunk between queue inserts). Drop it, unless its tail
+            // extends past expectedSeq, in which case only the covered prefix is dropped.
             if (SequenceArithmetic.Lt(first.Seq, expectedSeq))
             {
+                var covered = expectedSeq - first.Seq;
+                if (covered < (uint)first.Length)
+                {
+                    TrimFront(first, (int)covered);
+                    continue;
+                }
+
                 ArrayPool<byte>.Shared.Return(first.Buffer);
                 _pending.RemoveAt(0);
                 continue;
@@ -122,6 +136,12 @@ internal sealed class TcpReassemblyQueue : IDisposable
             ArrayPool<byte>.Shared.Return(pending.Buffer);
 
         _pending.Clear();
+    }
+
+    private void TrimFront(Pending head, int count)
+    {
+        head.Buffer.AsSpan(count, head.Length - count).CopyTo(head.Buffer);
+        _pending[0] = new Pending { Seq = head.Seq + (uint)count, Buffer = head.Buffer, Length = head.Length - count };
     }
 
     private struct Pending
