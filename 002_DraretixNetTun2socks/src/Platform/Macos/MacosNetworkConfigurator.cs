@@ -222,7 +222,11 @@ internal sealed class MacosNetworkConfigurator(MacosNetworkPlan plan, PhysicalUp
 
         // A bare address with no prefix becomes a single-host route, more specific than the /1
         // halves, so traffic to this resolver leaves through the physical gateway.
-        RunRoute(false, $"-n add {family} {dns} {gw}");
+        if (!RunRoute(false, $"-n add {family} {dns} {gw}"))
+        {
+            return;
+        }
+
         _undo.Add(("route", $"-n delete {family} {dns} {gw}"));
         MacosConfigLog.Bypass(_logger, dns.ToString());
     }
@@ -246,7 +250,11 @@ internal sealed class MacosNetworkConfigurator(MacosNetworkPlan plan, PhysicalUp
         var family  = ipv6 ? "-inet6" : "-inet";
         var cidr    = $"{net.BaseAddress}/{net.PrefixLength}";
 
-        RunRoute(false, $"-n add {family} {cidr} {gw}");
+        if (!RunRoute(false, $"-n add {family} {cidr} {gw}"))
+        {
+            return;
+        }
+
         _undo.Add(("route", $"-n delete {family} {cidr} {gw}"));
         MacosConfigLog.Bypass(_logger, cidr);
     }
@@ -288,15 +296,18 @@ internal sealed class MacosNetworkConfigurator(MacosNetworkPlan plan, PhysicalUp
 
     private void RunIfconfig(bool critical, string arguments) => Run(critical, "ifconfig", arguments);
 
-    private void RunRoute(bool critical, string arguments) => Run(critical, "route", arguments);
+    private bool RunRoute(bool critical, string arguments) => Run(critical, "route", arguments);
 
-    private void Run(bool critical, string file, string arguments)
+    /// <summary>
+    /// Returns false when a non-critical command exits non-zero; a critical one throws instead.
+    /// </summary>
+    private bool Run(bool critical, string file, string arguments)
     {
         var (exitCode, error) = ExecFile(file, arguments);
 
         if (exitCode == 0)
         {
-            return;
+            return true;
         }
 
         if (critical)
@@ -307,6 +318,7 @@ internal sealed class MacosNetworkConfigurator(MacosNetworkPlan plan, PhysicalUp
         }
 
         MacosConfigLog.CommandFailed(_logger, file + " " + arguments, exitCode, error.Trim());
+        return false;
     }
 
     /// <summary>
