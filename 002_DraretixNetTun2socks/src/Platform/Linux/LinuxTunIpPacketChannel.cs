@@ -29,12 +29,12 @@ internal sealed class LinuxTunIpPacketChannel : IIpPacketChannel
         _fd = fd;
         _mtu = mtu;
 
-        // Capacity 2048 with DropWrite: when the core falls behind, new frames are discarded and
-        // counted rather than blocking the reader thread or growing memory.
+        // Capacity 2048 in Wait mode, written with TryWrite: when the core falls behind, new frames
+        // are discarded and counted rather than blocking the reader thread or growing memory.
         _inbound = Channel.CreateBounded<PooledFrame>(
             new BoundedChannelOptions(2048)
             {
-                FullMode     = BoundedChannelFullMode.DropWrite,
+                FullMode     = BoundedChannelFullMode.Wait,
                 SingleReader = true,
                 SingleWriter = true
             });

@@ -33,7 +33,7 @@ internal sealed class MacosTunIpPacketChannel : IIpPacketChannel, IDisposable
 
         _inbound = Channel.CreateBounded<PooledFrame>(new BoundedChannelOptions(2048)
         {
-            FullMode = BoundedChannelFullMode.DropWrite,
+            FullMode = BoundedChannelFullMode.Wait,
             SingleReader = true,
             SingleWriter = true,
         });
@@ -137,7 +137,7 @@ internal sealed class MacosTunIpPacketChannel : IIpPacketChannel, IDisposable
             var frame = ArrayPool<byte>.Shared.Rent(payload);
             read.AsSpan(HeaderSize, payload).CopyTo(frame);
 
-            // DropWrite means a full queue of 2048 frames makes TryWrite fail; the frame goes back
+            // With Wait mode a full queue of 2048 frames makes TryWrite fail; the frame goes back
             // to the pool and counts as dropped.
             if (!_inbound.Writer.TryWrite(new PooledFrame(frame, payload)))
             {

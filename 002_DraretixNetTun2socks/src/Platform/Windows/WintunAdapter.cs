@@ -82,7 +82,7 @@ internal sealed partial class WintunAdapter : IDisposable
             _session = session;
             _inbound = System.Threading.Channels.Channel.CreateBounded<PooledFrame>(new BoundedChannelOptions(2048)
             {
-                FullMode = BoundedChannelFullMode.DropWrite,
+                FullMode = BoundedChannelFullMode.Wait,
                 SingleReader = true,
                 SingleWriter = true,
             });
