@@ -173,8 +173,11 @@ internal sealed class IpHelperNetworkConfigurator : IDisposable
                 $"CreateIpForwardEntry2({network}/{prefixLength}) failed: Win32 {error}.");
         }
 
-        // Routes that already existed are recorded too and are deleted on Dispose.
-        _routes.Add(row);
+        // Only routes this call created are recorded; pre-existing ones are left for their owner.
+        if (error == 0)
+        {
+            _routes.Add(row);
+        }
         ConfigLog.Route(_logger, network.ToString(), prefixLength);
     }
 
