@@ -18,7 +18,8 @@ public static class HostNames
     public static ReadOnlySpan<char> OfUrl(ReadOnlySpan<char> url)
     {
         int scheme = url.IndexOf("://", StringComparison.Ordinal);
-        var authority = scheme < 0 ? url : url[(scheme + 3)..];
+        var authority = url.StartsWith("//", StringComparison.Ordinal) ? url[2..]
+            : scheme < 0 ? url : url[(scheme + 3)..];
 
         int pathStart = authority.IndexOfAny('/', '?', '#');
         if (pathStart >= 0) {
