@@ -10,7 +10,7 @@ public static class McpDiscovery
     public static string FilePath => Path.Combine(
         Environment.ExpandEnvironmentVariables(PathConfig.RootDirectory), "mcp.json");
 
-    /// <returns>The discovery file path, or null when no usable URL was supplied.</returns>
+    /// <returns>The discovery file path, or null when no usable URL was supplied or the file could not be written (the error is traced).</returns>
     public static string? Write(IEnumerable<string> listeningUrls, string path = "/mcp")
     {
         try
@@ -40,8 +40,9 @@ public static class McpDiscovery
             }));
             return file;
         }
-        catch
+        catch (Exception ex)
         {
+            Trace.TraceWarning($"Could not write MCP discovery file: {ex}");
             return null;
         }
     }
