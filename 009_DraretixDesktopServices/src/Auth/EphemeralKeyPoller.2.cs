@@ -42,6 +42,10 @@ public class EphemeralKeyPoller
 
         lock (this)
         {
+            // Another Enqueue may have stored its task since the first lock; it is cancelled too.
+            if (_current != null)
+                Cancel(ref _current);
+
             _current = new PendingTask(ephemeralKey, task, cancellationSource);
         }
 

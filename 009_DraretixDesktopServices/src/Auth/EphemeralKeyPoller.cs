@@ -52,6 +52,10 @@ public class EphemeralKeyPoller
 
         var task = InternalExecute(ephemeralKey, _ephemeralKeyClient, _desktopTokenStorage, cancellationToken);
         lock (this) {
+            if (_current != null) {
+                Cancel(ref _current);
+            }
+
             _current = new PendingTask(ephemeralKey, task, tokenSource);
         }
 
