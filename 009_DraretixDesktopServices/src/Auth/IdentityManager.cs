@@ -54,6 +54,11 @@ public class IdentityManager : ObservableProvider<Identity>
             .Do(identity => subject.OnNext(identity))
             .Subscribe();
 
+        // A token arriving ends the wait started by SubmitNewEphemeralKey.
+        desktopTokenStorage.ProvidedObservable
+            .Where(token => !string.IsNullOrWhiteSpace(token?.Value) && _waitStateSubject.Value)
+            .Subscribe(_ => _waitStateSubject.OnNext(false));
+
                    
         
         // Only true passes the filter, so DistinctUntilChanged lets through just the first one,
