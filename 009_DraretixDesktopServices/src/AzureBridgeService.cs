@@ -42,7 +42,8 @@ namespace Draretix.Desktop.Services
             var match = regexLine.Match(firstLine);
 
             if (!match.Success)
-                return originalContent;
+                return new ResponseContent(statusCode, originalContent.ContentType,
+                    new MemoryStream(System.Text.Encoding.UTF8.GetBytes(releaseContent)), originalContent.OriginalUrl);
 
             var packageUrl = match.Groups["url"].Value;
 
