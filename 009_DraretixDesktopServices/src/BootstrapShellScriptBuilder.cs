@@ -22,8 +22,8 @@ public class BootstrapShellScriptBuilder
 
     /// <summary>
     /// Picks an address a terminal can reach: a non-loopback IPv4 address if bound to IPv4 any,
-    /// otherwise a non-loopback IPv6 address if bound to IPv6 any, otherwise loopback. Returns null
-    /// only when nothing is bound.
+    /// otherwise a non-loopback IPv6 address if bound to IPv6 any, otherwise a specific bound address,
+    /// otherwise loopback. Returns null only when nothing is bound.
     /// </summary>
     private static IPAddress? GetCandidateAddress(ProxyState proxyState)
     {
@@ -56,6 +56,13 @@ public class BootstrapShellScriptBuilder
             if (ipV6Address != null)
                 return ipV6Address;
         }
+
+        // Otherwise, return a specific bound address if there is one
+        var specificAddress = boundAddresses
+            .FirstOrDefault(a => !a.Equals(IPAddress.Any) && !a.Equals(IPAddress.IPv6Any));
+
+        if (specificAddress != null)
+            return specificAddress;
 
         // Worse case scenario, return loopback
         return IPAddress.Loopback;

@@ -48,11 +48,12 @@ namespace Draretix.Desktop.Services
 
             var caCertificate = draretixSettingHolder.StartupSetting.CaCertificate.GetX509Certificate();
 
-            // Only the port comes from the endpoint. The address is always loopback, and the CA
-            // certificate goes as UTF-8 PEM bytes.
+            // An endpoint bound to any address is reached through loopback, a specific one through
+            // its own address. The CA certificate goes as UTF-8 PEM bytes.
+            var address = bindPoint.EndPoint.Address;
             return new HookableApplicationRunOptions(
                 Encoding.UTF8.GetBytes(caCertificate.ExportCertificatePem()),
-                IPAddress.Loopback,
+                address.Equals(IPAddress.Any) || address.Equals(IPAddress.IPv6Any) ? IPAddress.Loopback : address,
                 bindPoint.EndPoint.Port) {
                 CustomEnvironmentVariables = GetCustomEnvironmentVariables()
             };

@@ -49,4 +49,14 @@ public class BootstrapShellScriptTests
         // The options builder always points at loopback, with the port of the default bound point.
         Assert.Equal("http://127.0.0.1:18433\n" + certificate.ExportCertificatePem(), output.TrimEnd('\n'));
     }
+
+    [Fact]
+    public void GetBootstrapScript_points_at_the_address_the_proxy_is_bound_to()
+    {
+        var bound = new ProxyState(new DraretixSetting(), [new IPEndPoint(IPAddress.Parse("192.0.2.7"), 18433)]);
+
+        var script = new BootstrapShellScriptBuilder(null!).GetBootstrapScript(bound);
+
+        Assert.Contains("curl -sL http://192.0.2.7:18433/bash-script", script);
+    }
 }
