@@ -21,7 +21,10 @@ public class ByPassService
         var response = await Client.GetAsync(url);
 
         if (!response.IsSuccessStatusCode)
+        {
+            response.Dispose();
             return null;
+        }
 
         var contentTypeHeaderValue = response.Content.Headers.ContentType?.ToString()
             ?? "application/octet-stream";

@@ -84,7 +84,7 @@ namespace Draretix.Desktop.Services
             {
                 // The lock cannot be held across await. Two concurrent calls may both fetch, and
                 // the last write wins.
-                var response = await Client.GetAsync($"{BaseUrl}/{version}.txt");
+                using var response = await Client.GetAsync($"{BaseUrl}/{version}.txt");
 
                 if (!response.IsSuccessStatusCode)
                     return (false, null);
