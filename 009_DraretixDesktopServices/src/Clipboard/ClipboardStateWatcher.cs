@@ -39,7 +39,9 @@ public class ClipboardStateWatcher : IDisposable
     {
         // Polling runs on the thread pool and Run returns immediately. If haltToken is already
         // cancelled, the loop never starts.
-        _ = Task.Run(() => InternalRun(haltToken), haltToken);
+        var linked = CancellationTokenSource.CreateLinkedTokenSource(haltToken, _cts.Token);
+        _ = Task.Run(() => InternalRun(linked.Token), linked.Token)
+            .ContinueWith(_ => linked.Dispose(), TaskScheduler.Default);
 
         return Task.CompletedTask;
     }
