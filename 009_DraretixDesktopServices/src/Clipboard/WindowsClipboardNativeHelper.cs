@@ -70,7 +70,7 @@ public static class WindowsClipboardNativeHelper
             // The lock is released even when reading fails. The clipboard is closed in the outer
             // finally so other programs can open it again.
             try {
-                var size = (long)GlobalSize(pointer);
+                var size = (long)GlobalSize(handler);
                 using var unManagedStream = new UnmanagedMemoryStream((byte*)pointer, size);
 
                 if (!unManagedStream.ReadExact(destination))
@@ -79,7 +79,7 @@ public static class WindowsClipboardNativeHelper
                 return true;
             }
             finally {
-                GlobalUnlock(pointer);
+                GlobalUnlock(handler);
             }
         } catch {
             return false;
