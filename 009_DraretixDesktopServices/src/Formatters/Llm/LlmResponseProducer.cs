@@ -451,6 +451,9 @@ public class LlmResponseProducer : IExtraFormattingProducer
             {
                 var root = chunkDoc.RootElement;
 
+                if (root.ValueKind != JsonValueKind.Object)
+                    continue;
+
                 // A chunk with neither choices nor usage is ignored and does not count as seen. A
                 // stream of unrelated JSON events therefore yields null instead of an empty
                 // response.
