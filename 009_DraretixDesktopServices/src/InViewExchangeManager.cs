@@ -55,7 +55,7 @@ namespace Draretix.Desktop.Services
 
         public override int GetHashCode()
         {
-            return Exchanges.GetHashCode();
+            return Exchanges.Aggregate(0, (hash, id) => hash ^ id.GetHashCode());
         }
 
         public InViewExchange(IEnumerable<int> exchanges)
