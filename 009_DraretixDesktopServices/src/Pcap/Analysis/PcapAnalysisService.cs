@@ -37,7 +37,15 @@ public sealed class PcapAnalysisService
         if (_cache.Count > 512)
             _cache.Clear();
 
-        return lazy.Value;
+        try
+        {
+            return lazy.Value;
+        }
+        catch
+        {
+            _cache.TryRemove(new KeyValuePair<string, Lazy<ConnectionCaptureAnalysis>>(key, lazy));
+            throw;
+        }
     }
 
     private ConnectionCaptureAnalysis? Load(IArchiveReader reader, int connectionId, ConnectionInfo connection)
@@ -404,6 +412,7 @@ public sealed class PcapAnalysisService
         var zeroWindows = 0;
         var healthy = 0;
         var degraded = 0;
+        var failed = 0;
 
         foreach (var connection in analyzed)
         {
@@ -415,6 +424,7 @@ public sealed class PcapAnalysisService
             }
             catch
             {
+                failed++;
                 continue;
             }
 
@@ -522,6 +532,9 @@ public sealed class PcapAnalysisService
         if (legacyTls.Count > 0)
             findings.Add($"legacy TLS negotiated with: {string.Join(", ", legacyTls.Take(5))}");
 
+        if (failed > 0)
+            findings.Add($"{failed} captured connection(s) could not be analyzed");
+
         // The all-clear line appears only when at least one connection was analysed.
         if (findings.Count == 0 && briefs.Count > 0)
             findings.Add("no transport-level anomaly found");
@@ -545,8 +558,8 @@ public sealed class PcapAnalysisService
                 .Take(10)
                 .ToList(),
             Findings = findings,
-            Hint = withCapture.Count > briefs.Count
-                ? $"Only the first {briefs.Count} of {withCapture.Count} captured connections were analyzed; raise max_connections to cover more."
+            Hint = withCapture.Count > analyzed.Count
+                ? $"Only the first {analyzed.Count} of {withCapture.Count} captured connections were analyzed; raise max_connections to cover more."
                 : withCapture.Count == 0
                     ? "No connection has a raw capture. Enable raw packet capture in Settings > Capture and record traffic."
                     : null
