@@ -163,12 +163,15 @@ public sealed class PcapngReader
                     // Timestamps are split into two 32-bit halves, high word first, counting units
                     // of the interface's resolution.
                     var raw = ((long) tsHigh << 32) | tsLow;
-                    // Scales raw units to 100 ns ticks with integer arithmetic. For microseconds
-                    // (10, 1) each unit is 10 ticks; for nanoseconds (1, 100) every 100 units make
-                    // one tick, so finer detail is dropped.
-                    var ticks = numerator >= denominator
+                    // Scales raw units to 100 ns ticks, with integer arithmetic when one side divides
+                    // the other. For microseconds (10, 1) each unit is 10 ticks; for nanoseconds
+                    // (1, 100) every 100 units make one tick, so finer detail is dropped. A binary
+                    // resolution such as (10^7, 2^10) goes through decimal so the ratio is not cut.
+                    var ticks = numerator % denominator == 0
                         ? raw * (numerator / denominator)
-                        : raw / (denominator / numerator);
+                        : denominator % numerator == 0
+                            ? raw / (denominator / numerator)
+                            : (long) ((decimal) raw * numerator / denominator);
 
                     // The frame shares the file buffer instead of copying it, so the reader's
                     // array must stay unchanged while frames are in use.
