@@ -48,6 +48,9 @@ public sealed class TlsRecordAnalyzer
 
         var clientHello = ParseHandshakeMessages(outbound, clientRecords, FlowDirection.Outbound, timeline, alerts, Ms, out var certificate);
         var serverHello = ParseHandshakeMessages(inbound, serverRecords, FlowDirection.Inbound, timeline, alerts, Ms, out certificate);
+        if (clientHello != null && serverHello != null && serverHello.SessionId.Length > 0
+            && serverHello.SessionId.AsSpan().SequenceEqual(clientHello.SessionId))
+            serverHello.Resumed = true;
 
         var clientHelloMs = clientHello?.AtMs;
         var serverHelloMs = serverHello?.AtMs;
@@ -63,9 +66,9 @@ public sealed class TlsRecordAnalyzer
                                                       && i > (clientCcsIndex < 0 ? 0 : clientCcsIndex)).ToList();
 
         TlsRecord? firstClientAppData;
-        // After a HelloRetryRequest, the client sends a second ClientHello, so the record
-        // positions shift and the first application data record is taken as it is.
-        if (tls13 && serverHello is not { HelloRetryRequest: true })
+        // After a HelloRetryRequest, the client sends a second ClientHello as a handshake record,
+        // so the first application data record is still its encrypted Finished.
+        if (tls13)
         {
             // TLS 1.3: the client's encrypted Finished travels in the first application data record, skip it
             firstClientAppData = clientApp.Skip(1).FirstOrDefault() ?? clientApp.FirstOrDefault();
