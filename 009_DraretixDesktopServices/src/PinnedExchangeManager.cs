@@ -25,7 +25,8 @@ public class PinnedExchangeManager : IDisposable
         Directory.CreateDirectory(appDirectory);
 
         _fullPath = Path.Combine(appDirectory, "settings-pinned-exchanges.json");
-        _pinnedExchanges = LoadFromDisk();
+        // On corruption or first run, start from scratch.
+        _pinnedExchanges = LoadFromDisk() ?? new Dictionary<string, HashSet<int>>();
     }
 
     public bool IsPinned(string workingDirectory, int exchangeId)
@@ -74,8 +75,9 @@ public class PinnedExchangeManager : IDisposable
     {
         _guard.Execute(() =>
         {
-            // Reload from disk to pick up changes from other processes
-            _pinnedExchanges = LoadFromDisk();
+            // Reload from disk to pick up changes from other processes; when the file cannot be
+            // read, the pins in memory are kept, so the save below does not erase other directories.
+            _pinnedExchanges = LoadFromDisk() ?? _pinnedExchanges;
 
             // Missing directories get a set so Pin can add to it; Unpin and ClearAll on an unknown
             // directory just save unchanged data.
@@ -96,7 +98,10 @@ public class PinnedExchangeManager : IDisposable
         });
     }
 
-    private Dictionary<string, HashSet<int>> LoadFromDisk()
+    /// <summary>
+    /// Null when the file cannot be read or parsed; an absent file gives an empty map.
+    /// </summary>
+    private Dictionary<string, HashSet<int>>? LoadFromDisk()
     {
         try
         {
@@ -110,7 +115,7 @@ public class PinnedExchangeManager : IDisposable
         }
         catch
         {
-            // on corruption or first run, start from scratch
+            return null;
         }
 
         return new Dictionary<string, HashSet<int>>();
