@@ -44,6 +44,7 @@ public sealed class WindowsProxyChangeWatcher : IDisposable
     private AutoResetEvent? _event;
     private RegisteredWaitHandle? _registeredWait;
     private volatile bool _disposed;
+    private readonly object _gate = new();
 
     /// <summary>Fires (on a thread-pool thread) when the proxy settings change.</summary>
     public event Action? Changed;
@@ -77,24 +78,27 @@ public sealed class WindowsProxyChangeWatcher : IDisposable
     [SupportedOSPlatform("windows")]
     private void Arm()
     {
-        if (_disposed || _key is null || _event is null)
-            return;
+        lock (_gate)
+        {
+            if (_disposed || _key is null || _event is null)
+                return;
 
-        // bWatchSubtree false limits notifications to values of this key itself, and fAsynchronous
-        // true returns at once so the event is signalled later.
-        var rc = RegNotifyChangeKeyValue(
-            _key.Handle,
-            false,
-            REG_NOTIFY_CHANGE_LAST_SET,
-            _event.SafeWaitHandle,
-            true);
+            // bWatchSubtree false limits notifications to values of this key itself, and fAsynchronous
+            // true returns at once so the event is signalled later.
+            var rc = RegNotifyChangeKeyValue(
+                _key.Handle,
+                false,
+                REG_NOTIFY_CHANGE_LAST_SET,
+                _event.SafeWaitHandle,
+                true);
 
-        if (rc != 0)
-            return; // key gone or access lost — give up quietly; proxy watching is best-effort
+            if (rc != 0)
+                return; // key gone or access lost — give up quietly; proxy watching is best-effort
 
-        // executeOnlyOnce is true, so the wait fires once per arm to match the one-shot
-        // notification. With Timeout.Infinite, OnChange never sees timedOut set by a timeout.
-        _registeredWait = ThreadPool.RegisterWaitForSingleObject(_event, OnChange, null, Timeout.Infinite, true);
+            // executeOnlyOnce is true, so the wait fires once per arm to match the one-shot
+            // notification. With Timeout.Infinite, OnChange never sees timedOut set by a timeout.
+            _registeredWait = ThreadPool.RegisterWaitForSingleObject(_event, OnChange, null, Timeout.Infinite, true);
+        }
     }
 
     private void OnChange(object? state, bool timedOut)
@@ -128,13 +132,16 @@ public sealed class WindowsProxyChangeWatcher : IDisposable
         // re-arming on a disposed event.
         _disposed = true;
 
-        _registeredWait?.Unregister(null);
-        _registeredWait = null;
+        lock (_gate)
+        {
+            _registeredWait?.Unregister(null);
+            _registeredWait = null;
 
-        _event?.Dispose();
-        _event = null;
+            _event?.Dispose();
+            _event = null;
 
-        _key?.Dispose();
-        _key = null;
+            _key?.Dispose();
+            _key = null;
+        }
     }
 }
