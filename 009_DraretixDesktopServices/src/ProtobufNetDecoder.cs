@@ -105,7 +105,10 @@ public partial class ProtobufNetDecoder : IProtobufDecoder
                 case WireFormat.WireType.Fixed64:
                 {
                     var value = input.ReadFixed64();
-                    sb.AppendLine($"{prefix}{fieldName}: {value}");
+                    if (field is not null && field.FieldType == FieldType.Double)
+                        sb.AppendLine($"{prefix}{fieldName}: {BitConverter.Int64BitsToDouble((long)value)}");
+                    else
+                        sb.AppendLine($"{prefix}{fieldName}: {value}");
                     break;
                 }
                 case WireFormat.WireType.LengthDelimited:
@@ -123,7 +126,7 @@ public partial class ProtobufNetDecoder : IProtobufDecoder
                     {
                         sb.AppendLine($"{prefix}{fieldName}: \"{bytes.ToStringUtf8()}\"");
                     }
-                    else if (field is not null && field.FieldType == FieldType.Bytes)
+                    else if (field is not null)
                     {
                         sb.AppendLine($"{prefix}{fieldName}: [{bytes.Length} bytes]");
                     }
@@ -132,7 +135,8 @@ public partial class ProtobufNetDecoder : IProtobufDecoder
                         // Unknown length-delimited: try string first, then show bytes
                         try
                         {
-                            sb.AppendLine($"{prefix}{fieldName}: \"{bytes.ToStringUtf8()}\"");
+                            var text = new UTF8Encoding(false, true).GetString(bytes.ToByteArray());
+                            sb.AppendLine($"{prefix}{fieldName}: \"{text}\"");
                         }
                         catch
                         {
@@ -145,7 +149,10 @@ public partial class ProtobufNetDecoder : IProtobufDecoder
                 case WireFormat.WireType.Fixed32:
                 {
                     var value = input.ReadFixed32();
-                    sb.AppendLine($"{prefix}{fieldName}: {value}");
+                    if (field is not null && field.FieldType == FieldType.Float)
+                        sb.AppendLine($"{prefix}{fieldName}: {BitConverter.Int32BitsToSingle((int)value)}");
+                    else
+                        sb.AppendLine($"{prefix}{fieldName}: {value}");
                     break;
                 }
                 // Groups and unknown wire types cannot be skipped without knowing their length, so
