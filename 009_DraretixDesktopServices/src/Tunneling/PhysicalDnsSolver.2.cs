@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using Draretix.Clients;
 
@@ -65,16 +66,22 @@ public sealed class PhysicalDnsSolver : IDnsSolver
             await socket.ConnectAsync(new IPEndPoint(server, 53)).ConfigureAwait(false);
 
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-            await socket.SendAsync(BuildQuery(host, qtype), SocketFlags.None, cts.Token)
+            var query = BuildQuery(host, qtype);
+            await socket.SendAsync(query, SocketFlags.None, cts.Token)
                         .ConfigureAwait(false);
 
             // 512 bytes is the plain UDP DNS message size. A longer reply is parsed only as far as
             // it was received.
             var buffer = new byte[512];
-            var read = await socket.ReceiveAsync(buffer, SocketFlags.None, cts.Token)
-                                   .ConfigureAwait(false);
+            while (true)
+            {
+                var read = await socket.ReceiveAsync(buffer, SocketFlags.None, cts.Token)
+                                       .ConfigureAwait(false);
 
-            return ParseFirstAddress(buffer.AsSpan(0, read), qtype);
+                // Replies whose id differs from the query are ignored until the time limit.
+                if (read >= 2 && BinaryPrimitives.ReadUInt16BigEndian(buffer) == BinaryPrimitives.ReadUInt16BigEndian(query))
+                    return ParseFirstAddress(buffer.AsSpan(0, read), qtype);
+            }
         }
         catch (Exception ex) when (ex is SocketException or OperationCanceledException)
         {
@@ -92,7 +99,7 @@ public sealed class PhysicalDnsSolver : IDnsSolver
         // byte and the 4-byte QTYPE/QCLASS tail all fit.
         var buffer = new byte[12 + host.TrimEnd('.').Length + labels.Length + 1 + 4];
 
-        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(0), 0xABCD); // id
+        BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(0), (ushort)RandomNumberGenerator.GetInt32(0, 0x10000)); // id
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(2), 0x0100); // recursion desired
         BinaryPrimitives.WriteUInt16BigEndian(buffer.AsSpan(4), 1);       // QDCOUNT
 
@@ -123,9 +130,11 @@ public sealed class PhysicalDnsSolver : IDnsSolver
 
         // The loop needs the 10-byte record header (TYPE, CLASS, TTL, RDLENGTH) in range before
         // reading TYPE at +0 and RDLENGTH at +8.
-        for (var i = 0; i < answerCount && position + 10 <= msg.Length; i++)
+        for (var i = 0; i < answerCount && position < msg.Length; i++)
         {
             SkipName(msg, ref position);
+            if (position + 10 > msg.Length)
+                break;
 
             var type = BinaryPrimitives.ReadUInt16BigEndian(msg.Slice(position));
             var rdLength = BinaryPrimitives.ReadUInt16BigEndian(msg.Slice(position + 8));
