@@ -45,6 +45,7 @@ public sealed class ProxylessTunnelManager :
     /// them to detect a no-op, and StopInternalAsync resets them when it disposes the host.
     /// </summary>
     private IPEndPoint? _currentEndpoint;
+    private int _currentMtu;
     private bool _currentHijackIpv6;
     private IReadOnlyList<string> _currentBypassV4 = Array.Empty<string>();
     private IReadOnlyList<string> _currentBypassV6 = Array.Empty<string>();
@@ -131,6 +132,7 @@ public sealed class ProxylessTunnelManager :
             // reordering the bypass list, for example, causes a full restart.
             if (_host is { Running: true } &&
                 Equals(_currentEndpoint, socks5Endpoint) &&
+                _currentMtu == mtu &&
                 _currentHijackIpv6 == hijackIpv6 &&
                 SequenceEqual(_currentBypassV4, bypassV4) &&
                 SequenceEqual(_currentBypassV6, bypassV6) &&
@@ -186,6 +188,7 @@ public sealed class ProxylessTunnelManager :
             // than resolving the connection source directly.
             _processInfoResolver.SetTunnelActive(true);
             _currentEndpoint = socks5Endpoint;
+            _currentMtu = mtu;
             _currentHijackIpv6 = hijackIpv6;
             _currentBypassV4 = bypassV4?.ToArray() ?? Array.Empty<string>();
             _currentBypassV6 = bypassV6?.ToArray() ?? Array.Empty<string>();
@@ -301,6 +304,7 @@ public sealed class ProxylessTunnelManager :
             await _host.DisposeAsync().ConfigureAwait(false);
             _host = null;
             _currentEndpoint = null;
+            _currentMtu = 0;
             _currentHijackIpv6 = false;
             _currentBypassV4 = Array.Empty<string>();
             _currentBypassV6 = Array.Empty<string>();
