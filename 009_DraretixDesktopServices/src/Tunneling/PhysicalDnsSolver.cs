@@ -151,14 +151,14 @@ public sealed class PhysicalDnsSolver : IDnsSolver
         if (BinaryPrimitives.ReadUInt16BigEndian(msg) != transactionId)
             return null;
 
-        var questions = BinaryPrimitives.ReadUInt16BigEndian(msg[6..]);
+        var answers = BinaryPrimitives.ReadUInt16BigEndian(msg[6..]);
         var position = 12;
         SkipName(msg, ref position);
         position += 4; // QTYPE + QCLASS
 
         // Every read of the fixed fields and the data is bounds-checked against the received
         // length, so a short or truncated reply yields null instead of reading past the span.
-        for (var i = 0; i < questions && position + 10 <= msg.Length; i++)
+        for (var i = 0; i < answers && position + 10 <= msg.Length; i++)
         {
             SkipName(msg, ref position);
 
