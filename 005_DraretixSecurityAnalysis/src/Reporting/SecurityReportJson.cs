@@ -85,8 +85,7 @@ public static class SecurityReportJson
         // Established before the missing-member repairs below: a report of another version
         // may drop or reshape members this version needs, and must be refused, not analysed
         // out of misread state.
-        if (document.SchemaVersion < 1
-            || document.SchemaVersion > 1)
+        if (document.SchemaVersion != SecurityReportDocument.CurrentSchemaVersion)
         {
             // Only version 1 passes. A file with version 2 gets "format version 2; … reads up to
             // 1", and version 0 or a negative value is refused the same way.
