@@ -93,8 +93,8 @@ public readonly struct HtmlTag
 
             // Without '=' the value stays empty and starts at the current position. This is how a
             // bare attribute such as disabled reports an empty value rather than none.
-            var valueVirtualStart = position;
-            var valueLengthLocal = 0;
+            var attributeValueStart = position;
+            var attributeValueLength = 0;
             if (position < span.Length && span[position] == '=')
             {
                 position++;
@@ -108,14 +108,14 @@ public readonly struct HtmlTag
                 if (position < span.Length && span[position] is '"' or '\'')
                 {
                     var quote = span[position++];
-                    valueVirtualStart = position;
+                    attributeValueStart = position;
                     var end = span[position..].IndexOf(quote);
-                    valueLengthLocal = end < 0 ? span.Length - position : end;
+                    attributeValueLength = end < 0 ? span.Length - position : end;
                     position = end < 0 ? span.Length : position + end + 1;
                 }
                 else
                 {
-                    valueVirtualStart = position;
+                    attributeValueStart = position;
                     // An unquoted value ends at the first whitespace, so a '/' before that belongs
                     // to the value.
                     while (position < span.Length && !char.IsWhiteSpace(span[position]))
@@ -123,7 +123,7 @@ public readonly struct HtmlTag
                         position++;
                     }
 
-                    valueLengthLocal = position - valueVirtualStart;
+                    attributeValueLength = position - attributeValueStart;
                 }
             }
 
@@ -142,8 +142,8 @@ public readonly struct HtmlTag
 
             if (attributeName.Equals(name.AsSpan(), StringComparison.OrdinalIgnoreCase))
             {
-                valueStart = valueVirtualStart;
-                valueLength = valueLengthLocal;
+                valueStart = attributeValueStart;
+                valueLength = attributeValueLength;
                 return true;
             }
         }

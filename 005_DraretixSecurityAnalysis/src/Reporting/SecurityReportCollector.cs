@@ -321,11 +321,11 @@ public sealed class SecurityReportCollector
         public int GetHashCode(IssueKey key)
         {
             return HashCode.Combine(
-                HashCodeRuntime(key.Check),
+                ReferenceHashCode(key.Check),
                 string.GetHashCode(key.Host, StringComparison.OrdinalIgnoreCase),
                 string.GetHashCode(key.Key.Span));
         }
 
-        private static int HashCodeRuntime(object value) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(value);
+        private static int ReferenceHashCode(object value) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(value);
     }
 }

@@ -38,10 +38,10 @@ public sealed class CacheableAuthenticatedResponseCheck : ISecurityCheck
         if (exchange.StatusCode != 200 || !exchange.IsMethod("GET"))
             return;
 
-        if(!exchange.TryGetResponseHeader("cache-control", out var cacheControlResource))
+        if(!exchange.TryGetResponseHeader("cache-control", out var cacheControlValue))
             return;
 
-        var cacheControl = cacheControlResource.Span;
+        var cacheControl = cacheControlValue.Span;
         
         // Each of these directives keeps the answer out of storage, keeps it per user or forces
         // revalidation, so the exchange is dropped before the storability tests.
@@ -69,7 +69,7 @@ public sealed class CacheableAuthenticatedResponseCheck : ISecurityCheck
         if (!authenticated || VariesOnCredentials(exchange))
             return;
 
-        sink.Report(this, FindingEvidence.ResponseHeader("cache-control", cacheControlResource));
+        sink.Report(this, FindingEvidence.ResponseHeader("cache-control", cacheControlValue));
     }
 
     private static bool HasSessionCookie(ExchangeView exchange)

@@ -49,11 +49,11 @@ public sealed class JwtLifetimeCheck : ISecurityCheck
 
             // The clock starts at the issue date (or the not-before date) when there is one. The capture time is the
             // fallback: a request carries no trustworthy date of its own.
-            var issuedAt = jwt.IssuedAt ?? jwt.NotBefore ?? new DateTimeOffset(exchange.ReferenceTimeUtc).ToUnixTimeSeconds();
+            var lifetimeStart = jwt.IssuedAt ?? jwt.NotBefore ?? new DateTimeOffset(exchange.ReferenceTimeUtc).ToUnixTimeSeconds();
             // Example: iat 1000 and exp 91000 give 90000 seconds, which is above 86400, so the
             // token is reported as valid for 25 hours. Exactly 86400 is accepted, and an exp
             // earlier than the start gives a negative lifetime that is never reported.
-            var lifetime = jwt.ExpiresAt.Value - issuedAt;
+            var lifetime = jwt.ExpiresAt.Value - lifetimeStart;
 
             if (lifetime <= MaxLifetimeSeconds)
                 continue;

@@ -78,7 +78,7 @@ public sealed class SecretLeakedThroughRefererCheck : SessionSecurityCheck<Secre
         if (from.IsEmpty || HostNames.SameSite(from, exchange.Host.AsSpan()))
             return;
 
-        string? sentTo = null;
+        string? referringHost = null;
 
         // Each parameter is judged separately and reported under its own name, so one Referer can
         // produce several findings.
@@ -106,12 +106,12 @@ public sealed class SecretLeakedThroughRefererCheck : SessionSecurityCheck<Secre
 
             // Holds the referring page's site, built as a string once per Referer and only when a
             // first finding needs it.
-            sentTo ??= from.ToString();
+            referringHost ??= from.ToString();
 
             sink.Report(this, FindingEvidence
                     .RequestHeader("referer", parameter.Value, EvidenceRedaction.Secret)
-                    .WithNote($"parameter '{parameter.Name}' of a page of {sentTo}, {why}"),
-                parameter.Name, responsibleHost: sentTo);
+                    .WithNote($"parameter '{parameter.Name}' of a page of {referringHost}, {why}"),
+                parameter.Name, responsibleHost: referringHost);
         }
     }
 
