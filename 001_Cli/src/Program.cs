@@ -111,8 +111,8 @@ internal static partial class SidecarProgram
         var control = new SyncPipeWriter(writer);
         // The first line on the pipe is the tunnel configuration. The same reader goes to the
         // platform runner, so it must be read here, before any control lines.
-        var commandLine = await reader.ReadLineAsync().ConfigureAwait(false);
-        var config = TunnelConfig.Parse(commandLine);
+        var configLine = await reader.ReadLineAsync().ConfigureAwait(false);
+        var config = TunnelConfig.Parse(configLine);
 
         // Process filtering: the router only runs when the allowlist is not empty.
         ProcessRouter? processRouter = null;

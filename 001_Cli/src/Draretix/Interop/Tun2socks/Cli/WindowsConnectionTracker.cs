@@ -76,15 +76,15 @@ internal sealed class WindowsConnectionTracker : IDisposable
     public bool TryResolveImagePath(int sourcePort, out string? imagePath)
     {
         imagePath = null;
-        if (!_running || !_byPort.TryGetValue(sourcePort, out var port))
+        if (!_running || !_byPort.TryGetValue(sourcePort, out var entry))
             return false;
 
         // A port entry older than ten minutes is treated as unknown, since the port may since have
         // been reused by another process.
-        if (Environment.TickCount64 - port.StampMs > PortTtlMs)
+        if (Environment.TickCount64 - entry.StampMs > PortTtlMs)
             return false;
 
-        imagePath = ResolveName(port.Pid);
+        imagePath = ResolveName(entry.Pid);
         return imagePath != null;
     }
 
@@ -109,9 +109,9 @@ internal sealed class WindowsConnectionTracker : IDisposable
             // Runs on the ProcessTrace thread only, which is why the single shared _eventBuffer
             // needs no locking.
             var record = Marshal.PtrToStructure<NativeMethods.EventRecord>(recordPtr);
-            var opcode = record.EventHeader.EventDescriptor.Id;
-            if (opcode != TcpIpv4ConnectEventId &&
-                opcode != TcpIpv6ConnectEventId)
+            var eventId = record.EventHeader.EventDescriptor.Id;
+            if (eventId != TcpIpv4ConnectEventId &&
+                eventId != TcpIpv6ConnectEventId)
                 return;
 
             int length = record.UserDataLength;
@@ -124,7 +124,7 @@ internal sealed class WindowsConnectionTracker : IDisposable
 
             Marshal.Copy(record.UserData, _eventBuffer, 0, length);
             if (KernelNetworkConnectEvent.TryParse(
-                    opcode,
+                    eventId,
                     _eventBuffer.AsSpan(0, length),
                     out var processId,
                     out var sourcePort))
@@ -150,9 +150,9 @@ internal sealed class WindowsConnectionTracker : IDisposable
             var cutoff = Environment.TickCount64 - PortTtlMs;
             foreach (var kvp in _byPort)
             {
-                var port = kvp.Value;
-                if (port.StampMs < cutoff)
-                    _byPort.TryRemove(kvp.Key, out port);
+                var entry = kvp.Value;
+                if (entry.StampMs < cutoff)
+                    _byPort.TryRemove(kvp.Key, out entry);
             }
         }
     }
