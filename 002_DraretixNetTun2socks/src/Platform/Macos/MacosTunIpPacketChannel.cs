@@ -105,7 +105,7 @@ internal sealed class MacosTunIpPacketChannel : IIpPacketChannel, IDisposable
         // One read returns one packet; a packet larger than the MTU plus header does not fit this
         // buffer.
         var bufSize = _mtu + HeaderSize;
-        var read = new byte[bufSize];
+        var scratch = new byte[bufSize];
 
         var pfd = new MacosNative.Pollfd { Fd = _fd, Events = 1 };
 
@@ -117,29 +117,29 @@ internal sealed class MacosTunIpPacketChannel : IIpPacketChannel, IDisposable
             // flag.
             if (n <= 0) continue;
 
-            int r;
+            int read;
             unsafe
             {
-                fixed (byte* p = read)
-                    r = (int)MacosNative.Read(_fd, p, (nuint)bufSize);
+                fixed (byte* p = scratch)
+                    read = (int)MacosNative.Read(_fd, p, (nuint)bufSize);
             }
 
             // Reads that fail or carry only the family header hold no IP packet and are skipped.
-            if (r <= HeaderSize)
+            if (read <= HeaderSize)
             {
                 if (_stop) break;
                 continue;
             }
 
-            var payload = r - HeaderSize;
+            var payloadLength = read - HeaderSize;
             // Rent may return a larger array, so the length travels with the frame and consumers
             // must use it, not Buffer.Length.
-            var frame = ArrayPool<byte>.Shared.Rent(payload);
-            read.AsSpan(HeaderSize, payload).CopyTo(frame);
+            var frame = ArrayPool<byte>.Shared.Rent(payloadLength);
+            scratch.AsSpan(HeaderSize, payloadLength).CopyTo(frame);
 
             // With Wait mode a full queue of 2048 frames makes TryWrite fail; the frame goes back
             // to the pool and counts as dropped.
-            if (!_inbound.Writer.TryWrite(new PooledFrame(frame, payload)))
+            if (!_inbound.Writer.TryWrite(new PooledFrame(frame, payloadLength)))
             {
                 ArrayPool<byte>.Shared.Return(frame);
                 DroppedInbound++;
