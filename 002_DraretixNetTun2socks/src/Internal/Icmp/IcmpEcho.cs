@@ -31,7 +31,7 @@ internal static class IcmpEcho
         if (icmp.Length < IcmpHeaderLength)
             return false;
 
-        if (icmp[0] != 8) // type 8 = echo-request, 0 = echo-reply
+        if (icmp[0] != (byte)IcmpV4Type.EchoRequest)
             return false;
         if (icmp[1] != 0) // code must be zero for echo
             return false;
@@ -42,14 +42,14 @@ internal static class IcmpEcho
             return false;
 
         // Build reply: swap addresses, same payload/ident/seq.
-        Ipv4.WriteHeader(destination[..20], Ipv4.Destination(ipv4Packet), Ipv4.Source(ipv4Packet),
-            IpProtocol.Icmp, totalLength: (ushort)(20 + icmp.Length));
+        Ipv4.WriteHeader(destination[..Ipv4.MinHeaderLength], Ipv4.Destination(ipv4Packet), Ipv4.Source(ipv4Packet),
+            IpProtocol.Icmp, totalLength: (ushort)(Ipv4.MinHeaderLength + icmp.Length));
 
-        Span<byte> body = destination.Slice(20, icmp.Length);
+        Span<byte> body = destination.Slice(Ipv4.MinHeaderLength, icmp.Length);
         icmp.CopyTo(body);
 
         // Set reply type=0, code=0, zero checksum, recompute over updated ICMP bytes.
-        body[0] = 0;
+        body[0] = (byte)IcmpV4Type.EchoReply;
         // The old checksum must be zeroed before summing the reply body.
         body[2] = 0;
         body[3] = 0;
@@ -57,7 +57,7 @@ internal static class IcmpEcho
         ushort c = InternetChecksum.Compute(body);
         BinaryPrimitives.WriteUInt16BigEndian(body.Slice(2, 2), c);
 
-        written = 20 + icmp.Length;
+        written = Ipv4.MinHeaderLength + icmp.Length;
         return true;
     }
 
@@ -78,7 +78,7 @@ internal static class IcmpEcho
         if (icmp.Length < IcmpHeaderLength)
             return false;
 
-        if (icmp[0] != 128) // ICMPv6 echo-request
+        if (icmp[0] != (byte)IcmpV6Type.EchoRequest)
             return false;
         if (icmp[1] != 0)   // code
             return false;
@@ -92,17 +92,17 @@ internal static class IcmpEcho
         Ipv6Address src = Ipv6.Source(ipv6Packet);
         Ipv6Address dst = Ipv6.Destination(ipv6Packet);
 
-        Ipv6.WriteHeader(destination[..40], dst, src, IpProtocol.IcmpV6,
+        Ipv6.WriteHeader(destination[..Ipv6.HeaderLength], dst, src, IpProtocol.IcmpV6,
             payloadLength: (ushort)icmp.Length, hopLimit: 64);
 
-        Span<byte> body = destination.Slice(40, icmp.Length);
+        Span<byte> body = destination.Slice(Ipv6.HeaderLength, icmp.Length);
         icmp.CopyTo(body);
 
-        body[0] = 129; // echo-reply
+        body[0] = (byte)IcmpV6Type.EchoReply;
         body[2] = 0;
         body[3] = 0;
 
-        Span<byte> pseudo = stackalloc byte[40];
+        Span<byte> pseudo = stackalloc byte[Ipv6.HeaderLength];
         // Uses the reply's addresses (swapped), since the checksum must verify at the receiver.
         Ipv6.WritePseudoHeader(pseudo, dst, src, (uint)icmp.Length, IpProtocol.IcmpV6);
 

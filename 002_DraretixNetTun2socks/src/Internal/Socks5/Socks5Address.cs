@@ -58,12 +58,12 @@ internal readonly struct Socks5Address
         {
             case Socks5AddressType.V4:
                 // ATYP values are 0x01 for IPv4, 0x03 for a domain name and 0x04 for IPv6.
-                destination[0] = 0x01;
+                destination[0] = (byte)Type;
                 V4.WriteTo(destination.Slice(1, 4));
                 return 5;
 
             case Socks5AddressType.V6:
-                destination[0] = 0x04;
+                destination[0] = (byte)Type;
                 V6.WriteTo(destination.Slice(1, 16));
                 return 17;
 
@@ -71,7 +71,7 @@ internal readonly struct Socks5Address
                 // A default-constructed struct has Type equal to its zero value; only FromDomain
                 // sets Domain, so the null-forgiving use depends on that path.
                 var domainLength = Encoding.UTF8.GetByteCount(Domain!);
-                destination[0] = 0x03;
+                destination[0] = (byte)Type;
                 // The cast cannot truncate because FromDomain already limited the encoded length
                 // to 255.
                 destination[1] = (byte)domainLength;

@@ -459,7 +459,7 @@ internal sealed class TcpFlow : IDisposable
         if (room <= 0)
             return;
         if (payload.Length > room)
-            payload = payload[..(int)room];
+            payload = payload[..room];
 
         if (seq == _rcvNxt)
         {

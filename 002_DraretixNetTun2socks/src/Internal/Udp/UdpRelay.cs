@@ -34,10 +34,10 @@ internal sealed class UdpRelay : IDisposable
 	private const int MaxFakeResolutions = 4096;
 
 	/// <summary>IPv4 + UDP header bytes preceding the payload in a relayed reply.</summary>
-	private const int IpV4Overhead = 20 + 8;
+	private const int IpV4Overhead = Ipv4.MinHeaderLength + UdpHeader.HeaderLength;
 
 	/// <summary>IPv6 + UDP header bytes preceding the payload in a relayed reply.</summary>
-	private const int IpV6Overhead = 40 + 8;
+	private const int IpV6Overhead = Ipv6.HeaderLength + UdpHeader.HeaderLength;
 
 	private readonly int _mtu;
 	private readonly Action<Socket>? _protect;
