@@ -340,7 +340,7 @@ internal sealed class LinuxNetworkConfigurator : IDisposable
         // Root already passes full capabilities to its children, so only non-root needs the
         // ambient set.
         if (LinuxNative.Geteuid() != 0)
-            LinuxNative.TryMakeCapabilitiesAmbient(12, 13); // CAP_NET_ADMIN, CAP_NET_RAW
+            LinuxNative.TryMakeCapabilitiesAmbient(LinuxNative.CAP_NET_ADMIN, LinuxNative.CAP_NET_RAW);
     }
 
     private static (int exit, string error) ExecFile(string file, string arguments, string? stdin = null)

@@ -79,7 +79,7 @@ internal sealed class MacosTunAdapter : IDisposable
 
         fixed (byte* p = &buffer.GetPinnableReference())
         {
-            if (MacosNative.Getsockopt(fd, 2, 2, p, ref length) < 0)
+            if (MacosNative.Getsockopt(fd, MacosNative.SYSPROTO_CONTROL, 2, p, ref length) < 0)
                 throw new System.IO.IOException(
                     $"getsockopt(UTUN_OPT_IFNAME) failed (errno={Marshal.GetLastWin32Error()}).");
         }

@@ -142,7 +142,7 @@ internal sealed class IpHelperNetworkConfigurator : IDisposable
 
         var error = IpHelperInterop.CreateUnicastIpAddressEntry(in row);
         // Already present counts as ours: re-applying must never delete a deterministic address.
-        if (error is not 0 and not ErrorObjectAlreadyExists)
+        if (error is not IpHelperInterop.NO_ERROR and not ErrorObjectAlreadyExists)
         {
             throw new InvalidOperationException(
                 $"CreateUnicastIpAddressEntry({address}/{prefixLength}) failed: Win32 {error}.");
@@ -167,14 +167,14 @@ internal sealed class IpHelperNetworkConfigurator : IDisposable
         row.Metric = metric;
 
         var error = IpHelperInterop.CreateIpForwardEntry2(in row);
-        if (error is not 0 and not ErrorObjectAlreadyExists)
+        if (error is not IpHelperInterop.NO_ERROR and not ErrorObjectAlreadyExists)
         {
             throw new InvalidOperationException(
                 $"CreateIpForwardEntry2({network}/{prefixLength}) failed: Win32 {error}.");
         }
 
         // Only routes this call created are recorded; pre-existing ones are left for their owner.
-        if (error == 0)
+        if (error == IpHelperInterop.NO_ERROR)
         {
             _routes.Add(row);
         }
@@ -187,7 +187,7 @@ internal sealed class IpHelperNetworkConfigurator : IDisposable
         // value.
         var row = new IpHelperInterop.MIB_IPINTERFACE_ROW { Family = family, InterfaceLuid = _tunLuid };
         var error = IpHelperInterop.GetIpInterfaceEntry(ref row);
-        if (error != 0)
+        if (error != IpHelperInterop.NO_ERROR)
         {
             ConfigLog.InterfaceSkipped(_logger, family, "get", error);
             return;
@@ -205,7 +205,7 @@ internal sealed class IpHelperNetworkConfigurator : IDisposable
         }
 
         error = IpHelperInterop.SetIpInterfaceEntry(ref row);
-        if (error != 0)
+        if (error != IpHelperInterop.NO_ERROR)
         {
             // The tunnel still works without the metric/MTU; continuing is acceptable.
             ConfigLog.InterfaceSkipped(_logger, family, "set", error);
@@ -231,7 +231,7 @@ internal sealed class IpHelperNetworkConfigurator : IDisposable
             var error = IpHelperInterop.SetInterfaceDnsSettings(_tunGuid, in settings);
             // Fatal: without our nameserver the mapped DNS cannot be reached, so failing here triggers the
             // all-or-nothing unwind instead of silently routing DNS elsewhere.
-            if (error != 0)
+            if (error != IpHelperInterop.NO_ERROR)
             {
                 throw new InvalidOperationException($"SetInterfaceDnsSettings({server}) failed: Win32 {error}.");
             }
