@@ -44,12 +44,12 @@ public class ClipboardAggregator
     /// </summary>
     public async Task<bool> CanPaste()
     {
-        var canDoRemoteCopy = await _clipboardOperation.DoesClipboardTextStartsWith(CopyPayloadSerializer.StartConstantBytes);
+        var startsWithPayload = await _clipboardOperation.DoesClipboardTextStartsWith(CopyPayloadSerializer.StartConstantBytes);
 
-        if (canDoRemoteCopy == false)
+        if (startsWithPayload == false)
             return false;
 
-        if (canDoRemoteCopy == true)
+        if (startsWithPayload == true)
             return true;
 
         var text = await _clipboardOperation.TryGetText();

@@ -28,16 +28,16 @@ public class TextCopyClipboardOperation : IClipboardOperation
             Span<char> textToStart = stackalloc char[Encoding.UTF8.GetCharCount(utf8StartText)];
             Encoding.UTF8.GetChars(utf8StartText, textToStart);
             var nativeByteCount = Encoding.Unicode.GetByteCount(textToStart);
-            Span<byte> nativeRequestedBuffer = stackalloc byte[nativeByteCount];
+            Span<byte> clipboardPrefix = stackalloc byte[nativeByteCount];
 
-            Span<byte> copiedNativeClipboardChain = stackalloc byte[nativeByteCount
+            Span<byte> expectedPrefix = stackalloc byte[nativeByteCount
             ];
-            Encoding.Unicode.GetBytes(textToStart, copiedNativeClipboardChain);
+            Encoding.Unicode.GetBytes(textToStart, expectedPrefix);
 
-            if (!WindowsClipboardNativeHelper.CopyClipboardFirstText(nativeRequestedBuffer))
+            if (!WindowsClipboardNativeHelper.CopyClipboardFirstText(clipboardPrefix))
                 return new ValueTask<bool?>(false);
 
-            return new ValueTask<bool?>(copiedNativeClipboardChain.SequenceEqual(nativeRequestedBuffer));
+            return new ValueTask<bool?>(expectedPrefix.SequenceEqual(clipboardPrefix));
         }
 
         // Off Windows the prefix cannot be read natively. Returning null sends CanPaste to
