@@ -61,19 +61,19 @@ namespace Draretix.Desktop.Services
         /// </summary>
         public static (int exchangeId, int connectionId) GetNextIds(string baseDirectory)
         {
-            var nextExchangeRequest = new System.IO.DirectoryInfo(
+            var maxExchangeId = new System.IO.DirectoryInfo(
                 DirectoryArchiveHelper.GetExchangeDirectory(baseDirectory))
                 .EnumerateDirectories("*", System.IO.SearchOption.TopDirectoryOnly)
                 .Select(x => DirectoryArchiveHelper.TryParseIds(x.Name, out var v) ? v.exchangeId : 0)
                 .OrderByDescending(r => r).DefaultIfEmpty(0).First();
 
-            var nextConnectionRequest = new System.IO.DirectoryInfo(
+            var maxConnectionId = new System.IO.DirectoryInfo(
                 DirectoryArchiveHelper.GetConnectionDirectory(baseDirectory))
                 .EnumerateDirectories("*", System.IO.SearchOption.TopDirectoryOnly)
                 .Select(x => DirectoryArchiveHelper.TryParseIds(x.Name, out var v) ? v.exchangeId : 0)
                 .OrderByDescending(r => r).DefaultIfEmpty(0).First();
 
-            return (nextExchangeRequest + 1, nextConnectionRequest + 1);
+            return (maxExchangeId + 1, maxConnectionId + 1);
         }
     }
 }

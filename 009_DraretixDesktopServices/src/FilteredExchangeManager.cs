@@ -38,14 +38,14 @@ namespace Draretix.Desktop.Services
                         if (viewFilter.Empty)
                             return null;
 
-                        var oKv = trunkState.Exchanges.Where(
+                        var matchingIds = trunkState.Exchanges.Where(
                                                 e => viewFilter.Apply(new Authority(e.ExchangeInfo.Original.KnownAuthority, e.ExchangeInfo.Original.KnownPort, e.ExchangeInfo.Secure), 
                                                     e.ExchangeInfo.Original, 
                                                     archiveReader))
                                             .Select(s => s.Id);
                         
                        return new FilteredExchangeState(
-                           oKv
+                           matchingIds
                         );
                     }
                 )

@@ -57,7 +57,7 @@ public class PcapExportingService
 
                 // Filtering works by connection, so every packet on a connection holding a visible
                 // exchange is exported, including other exchanges sharing it.
-                var visibleExchangesIds = rs.ReadAllExchanges()
+                var visibleConnectionIds = rs.ReadAllExchanges()
                                             .Where(s => exchangeState.Exchanges.Contains(s.Id))
                                             .Select(s => s.ConnectionId)
                                             .ToHashSet();
@@ -66,7 +66,7 @@ public class PcapExportingService
                 // file that the length check below treats as failure.
                 using (var outputFile = File.Create(request.FileName))
                 {
-                    PcapMerge.MergeDumpDirectory(visibleWorkingDirectory, outputFile, 40, visibleExchangesIds);
+                    PcapMerge.MergeDumpDirectory(visibleWorkingDirectory, outputFile, 40, visibleConnectionIds);
                 }
 
                 if (!File.Exists(request.FileName) || new FileInfo(request.FileName).Length == 0)

@@ -112,7 +112,7 @@ namespace Draretix.Desktop.Services.Pcap.Analysis
                 // A capture ending more than 2 ms before receipt cannot hold this request.
                 if (analysis == null || analysis.Client == null || analysis.Packets.Count == 0
                     || analysis.Flow.LastPacketUtc == null
-                    || analysis.Flow.LastPacketUtc < received.AddMilliseconds(-2))
+                    || analysis.Flow.LastPacketUtc < received.AddMilliseconds(-ClockToleranceMs))
                 {
                     continue;
                 }
@@ -124,7 +124,7 @@ namespace Draretix.Desktop.Services.Pcap.Analysis
                 // The exchange stream is the tail of the connection capture, so the lower
                 // bound is relaxed a little and the wire delay measured against the moment
                 // sending started, which is reported at line rate.
-                var windowStart = received.AddMilliseconds(-2);
+                var windowStart = received.AddMilliseconds(-ClockToleranceMs);
 
                 // Opened after the window start, so the connection was most likely set up for this
                 // request and its first bytes follow the handshake.
