@@ -15,10 +15,10 @@ public class DykProvider
 
         // After the shuffle, the first priority-100 item is swapped to the front so it is shown
         // first. Any others keep their shuffled positions.
-        var bloopIndex = Array.FindIndex(dykItems, r => r.Priority == 100);
+        var priorityItemIndex = Array.FindIndex(dykItems, r => r.Priority == 100);
 
-        if (bloopIndex != -1) {
-            (dykItems[0], dykItems[bloopIndex]) = (dykItems[bloopIndex], dykItems[0]);
+        if (priorityItemIndex != -1) {
+            (dykItems[0], dykItems[priorityItemIndex]) = (dykItems[priorityItemIndex], dykItems[0]);
         }
 
         Items = dykItems;

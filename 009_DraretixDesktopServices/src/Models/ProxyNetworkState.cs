@@ -21,7 +21,7 @@ public class ProxyNetworkState
         RawCaptureMode = rawCaptureMode;
 
         // Any undeclared value, such as a cast integer 1, throws ArgumentOutOfRangeException.
-        var rawRaptureModeInfo = rawCaptureMode switch
+        var rawCaptureModeInfo = rawCaptureMode switch
         {
             RawCaptureMode.None => "packet capture off",
             RawCaptureMode.InProcess => "packet capture on",
@@ -29,7 +29,7 @@ public class ProxyNetworkState
             _ => throw new ArgumentOutOfRangeException()
         };
 
-        FriendlyRawCaptureMode = rawRaptureModeInfo;
+        FriendlyRawCaptureMode = rawCaptureModeInfo;
     }
 
     public SslConfig SslConfig { get; }

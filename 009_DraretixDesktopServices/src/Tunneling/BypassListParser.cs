@@ -55,7 +55,7 @@ public static class BypassListParser
         var trimmed = raw.Trim();
         
         IPAddress ip;
-        int stripped;
+        int prefixLength;
         
         var slashIndex = trimmed.IndexOf('/');
         if (slashIndex < 0) {
@@ -64,7 +64,7 @@ public static class BypassListParser
             }
 
             // A bare address becomes a single-host prefix: /32 for IPv4, /128 for IPv6.
-            stripped = ip.AddressFamily == AddressFamily.InterNetwork ? 32 : 128;
+            prefixLength = ip.AddressFamily == AddressFamily.InterNetwork ? 32 : 128;
             
         }
         else {
@@ -76,7 +76,7 @@ public static class BypassListParser
             }
 
             // A negative or oversized prefix parses here and is caught by the range check below.
-            if (!int.TryParse(prefixPart, out stripped)) {
+            if (!int.TryParse(prefixPart, out prefixLength)) {
                 return false;
             }
         }
@@ -87,18 +87,18 @@ public static class BypassListParser
         }
 
         var maxPrefix = family == AddressFamily.InterNetwork ? 32 : 128;
-        if (stripped < 0 || stripped > maxPrefix) {
+        if (prefixLength < 0 || prefixLength > maxPrefix) {
             return false;
         }
         
         // Prefix 0 covers the whole address space and 1 covers half of it, so both are refused.
-        if (stripped <= 1) {
+        if (prefixLength <= 1) {
             // don't add prefixes <= 1
             return false;
         }
 
-        var network = GetNetworkAddress(ip, stripped);
-        normalized = $"{network}/{stripped}";
+        var network = GetNetworkAddress(ip, prefixLength);
+        normalized = $"{network}/{prefixLength}";
         return true;
     }
 

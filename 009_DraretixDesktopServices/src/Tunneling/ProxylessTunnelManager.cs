@@ -262,10 +262,10 @@ public sealed class ProxylessTunnelManager :
 
             // The match is case-sensitive and needs the trailing space. For "helper: ERROR  tun
             // open failed" the result is "Full-system capture failed to start: tun open failed".
-            var error = line.IndexOf("ERROR ", StringComparison.Ordinal);
+            var errorIndex = line.IndexOf("ERROR ", StringComparison.Ordinal);
 
-            if (error >= 0)
-                return "Full-system capture failed to start: " + line[(error + "ERROR ".Length)..].Trim();
+            if (errorIndex >= 0)
+                return "Full-system capture failed to start: " + line[(errorIndex + "ERROR ".Length)..].Trim();
         }
 
         // If no line matched any rule, the newest line is quoted as is; an empty trail gives a
