@@ -95,16 +95,19 @@ public sealed class SecurityAnalyzer
     /// The bodies of the exchange are available : run only the checks needing them, so the checks that already
     /// ran do not report the same findings twice.
     /// </summary>
-    public void AnalyzeBodies(ExchangeInfo exchange, ConnectionInfo? connection, FindingSink sink, ExchangeBodies bodies)
+    public void AnalyzeBodies(ExchangeInfo exchange, ConnectionInfo? connection, FindingSink sink, ExchangeBodies bodies,
+        SecuritySession? session = null)
     {
         // Returns before Begin, so when no body check is active the sink sees no Begin or End at
         // all.
         if (_bodyChecks.Length == 0)
             return;
 
-        // No Session is set on this view, so session-based checks that see it skip their work.
+        // A check that needs both bodies and a session runs only in this pass, so it gets the
+        // session here; without one it skips its work.
         var view = new ExchangeView(exchange, connection, Options)
         {
+            Session = session,
             Policy = _policy,
             Bodies = bodies,
         };

@@ -153,6 +153,37 @@ public sealed class SecurityAnalysisTests : IDisposable
         Assert.Equal("passed", report.Summary.Gate);
     }
 
+    /// <summary>Needs the response body and the session, so it runs only in the later body pass.</summary>
+    private sealed class BodyInSessionCheck : SessionSecurityCheck<object>
+    {
+        public override SecurityCheckDescriptor Descriptor { get; } = new("TEST-BODY-SESSION", "Body seen in a session",
+            SecurityCheckCategory.Leak, SecuritySeverity.Info, SecurityCheckNeeds.ResponseBody | SecurityCheckNeeds.Session)
+        {
+            Description = "Test check.",
+            Remediation = "None.",
+        };
+
+        protected override void Observe(ExchangeView exchange, object state, FindingSink sink) =>
+            sink.Report(this, FindingEvidence.MissingResponseHeader("X-Test"));
+    }
+
+    [Fact]
+    public void LaterBodyPassGivesTheSessionToChecksThatNeedBoth()
+    {
+        WriteArchive(_directory);
+        using var reader = new DirectoryArchiveReader(_directory, leaveOpen: true);
+        var exchange = reader.ReadAllExchanges().Single();
+        var analyzer = new SecurityAnalyzer(checks: [new BodyInSessionCheck()]);
+        var session = new SecuritySession();
+        var sink = new FindingSink();
+
+        analyzer.Analyze(exchange, null, sink, session);
+        Assert.Empty(sink.Findings);
+
+        analyzer.AnalyzeBodies(exchange, null, sink, ExchangeBodies.FromArchive(reader, exchange.Id), session);
+        Assert.Equal("TEST-BODY-SESSION", Assert.Single(sink.Findings).Check.Id);
+    }
+
     [Theory]
     [InlineData("not json")]
     [InlineData("{\"findings\":[]}")]
