@@ -1,4 +1,5 @@
 using Xunit;
+using System.Buffers;
 using System.Text;
 using Draretix.Net.Tun2socks.Internal.Tcp;
 using static Draretix.Tests.Tunnel.TunnelPackets;
@@ -141,5 +142,16 @@ public class TcpEndpointTests
         // A RST for no flow is never answered.
         Feed(FromApp(AppPort, 780, 4242, TcpFlags.Rst | TcpFlags.Ack));
         Assert.Empty(TakeSent());
+    }
+
+    [Fact]
+    public void Receive_queue_disposed_twice_gives_its_buffer_back_once()
+    {
+        var queue = new TcpReceiveQueue(4096);
+        queue.Dispose();
+        queue.Dispose();
+
+        // Returned twice, the one buffer would be handed to both renters.
+        Assert.NotSame(ArrayPool<byte>.Shared.Rent(4096), ArrayPool<byte>.Shared.Rent(4096));
     }
 }

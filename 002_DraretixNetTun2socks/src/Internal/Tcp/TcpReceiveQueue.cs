@@ -19,6 +19,7 @@ internal sealed class TcpReceiveQueue : IDisposable
     private int _tail;
     private int _count;
     private bool _completed;
+    private bool _disposed;
 
     private TaskCompletionSource<int>? _pendingReader;
     private Memory<byte> _pendingDestination;
@@ -185,6 +186,14 @@ internal sealed class TcpReceiveQueue : IDisposable
 
     public void Dispose()
     {
+        // The buffer goes back to the pool once only, however often Dispose is called.
+        lock (_buffer)
+        {
+            if (_disposed)
+                return;
+            _disposed = true;
+        }
+
         // Completing first releases any waiting reader before the buffer goes back to the pool.
         Complete();
         ArrayPool<byte>.Shared.Return(_buffer);
