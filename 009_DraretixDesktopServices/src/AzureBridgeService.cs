@@ -31,17 +31,13 @@ namespace Draretix.Desktop.Services
 
             var firstLine = splitLine.FirstOrDefault();
 
-            // A body with no non-empty lines is re-wrapped because its stream has already been
-            // read.
-            if (firstLine == null)
-                return new ResponseContent(statusCode, originalContent.ContentType,
-                    new MemoryStream(System.Text.Encoding.UTF8.GetBytes(releaseContent)), originalContent.OriginalUrl);
-
             var regexLine = new Regex("^(?<hash>[a-fA-F0-9]+) (?<url>.*) (?<length>\\d+)$");
 
-            var match = regexLine.Match(firstLine);
+            var match = firstLine == null ? null : regexLine.Match(firstLine);
 
-            if (!match.Success)
+            // A body with no non-empty lines, or whose first line is no release line, is re-wrapped
+            // because its stream has already been read.
+            if (match is not { Success: true })
                 return new ResponseContent(statusCode, originalContent.ContentType,
                     new MemoryStream(System.Text.Encoding.UTF8.GetBytes(releaseContent)), originalContent.OriginalUrl);
 
